@@ -1,0 +1,5 @@
+using Redbus.Events;
+
+namespace TelroFen.Lib.Events;
+
+public class ConfigurationUploaderPreferenceChanged : EventBase;

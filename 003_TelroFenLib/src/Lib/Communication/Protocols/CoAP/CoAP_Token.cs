@@ -1,0 +1,25 @@
+namespace TelroFen.Lib.Communication.Protocols.CoAP;
+
+/// <summary>
+/// Enumerates possible token values for CoAP messages.
+/// </summary>
+public enum COAP_TOKEN : ushort
+{
+    COAP_TOKEN_PING,
+    COAP_TOKEN_SALT,
+    COAP_TOKEN_SALT_REFRESH,
+    COAP_TOKEN_SALT_NEW,
+    COAP_TOKEN_PUT_USER,
+    COAP_TOKEN_POST_BACNET,
+    COAP_TOKEN_POST_TIME,
+    COAP_TOKEN_POST_WIFI,
+    COAP_TOKEN_POST_NETWORK,
+    COAP_TOKEN_GET_INFO,
+    COAP_TOKEN_GET_INFO_REFRESH,
+    COAP_TOKEN_GET_BACNET,
+    COAP_TOKEN_GET_TIME,
+    COAP_TOKEN_GET_WIFI,
+    COAP_TOKEN_GET_NETWORK,
+    COAP_TOKEN_POST_USER,
+    COAP_TOKEN_POST_INFO,
+}

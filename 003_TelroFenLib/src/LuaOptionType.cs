@@ -1,0 +1,7 @@
+namespace TelroFen.Lib.Enums;
+
+public enum LuaOptionType
+{
+    None,
+    File
+}

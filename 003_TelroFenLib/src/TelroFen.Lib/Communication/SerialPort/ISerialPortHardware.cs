@@ -1,0 +1,7 @@
+namespace TelroFen.Lib.Communication.SerialPort;
+
+public interface ISerialPortHardware
+{
+    IEnumerable<int> GetPorts();
+    bool GetPortIsValid(int port);
+}

@@ -1,0 +1,7 @@
+namespace TelroFen.Lib.Configuration;
+
+public enum WifiIPConfigurationType
+{
+    DHCP,
+    Static
+}

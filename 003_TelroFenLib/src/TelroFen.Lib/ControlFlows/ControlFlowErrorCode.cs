@@ -1,0 +1,11 @@
+namespace TelroFen.Lib.ControlFlows;
+
+public enum ControlFlowErrorCode
+{
+    CANNOT_REQUEST_MODE,
+    CANNOT_RECOVER_PORT,
+    CANNOT_MEMENTO,
+    REQUEST_MODE_TIMEOUT,
+    REQUEST_MODE_VALIDATION_FAILED,
+    CANNOT_REMOVE_DEVICE
+}

@@ -1,0 +1,8 @@
+namespace TelroFen.Lib.Enums;
+
+public enum BackupRestoreOptionType
+{
+    NoChange,
+    Restore,
+    Save
+}

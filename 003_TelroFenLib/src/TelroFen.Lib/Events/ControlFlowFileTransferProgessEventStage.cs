@@ -1,0 +1,9 @@
+namespace TelroFen.Lib.Events;
+
+public enum ControlFlowFileTransferProgressEventStage
+{
+    Started,
+    Progress,
+    Skiped,
+    Ended
+}

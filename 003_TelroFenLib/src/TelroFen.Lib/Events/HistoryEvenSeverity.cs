@@ -1,0 +1,8 @@
+namespace TelroFen.Lib.Events;
+
+public enum HistoryEvenSeverity
+{
+    Info,
+    Warning,
+    Error
+}

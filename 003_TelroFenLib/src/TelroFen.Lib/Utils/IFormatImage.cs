@@ -1,0 +1,6 @@
+namespace TelroFen.Lib.Utils;
+
+public interface IFormatImage
+{
+    byte[] GetWholeImageData();
+}

@@ -1,0 +1,8 @@
+using CSharpFunctionalExtensions;
+
+namespace TelroFen.Lib.Utils;
+
+public interface ISleepService
+{
+    void Sleep();
+}

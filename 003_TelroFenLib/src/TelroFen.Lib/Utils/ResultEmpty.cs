@@ -1,0 +1,9 @@
+using CSharpFunctionalExtensions;
+
+namespace TelroFen.Lib.Utils
+{
+    public class ResultEmpty
+    {
+        public static readonly ResultEmpty Empty = new ();
+    }
+}

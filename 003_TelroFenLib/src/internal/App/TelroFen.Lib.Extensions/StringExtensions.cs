@@ -1,0 +1,71 @@
+using System;
+using System.Text.RegularExpressions;
+
+namespace TelroFen.Lib.Extensions;
+
+public static class StringExtensions
+{
+    public static Guid ToGuid(this string s) => new(s);
+    public static int ToInt(this string s) => int.Parse(s);
+
+    public static bool IsInt(this string s) => int.TryParse(s, out _);
+    public static short ToInt16(this string s) => short.Parse(s);
+    public static T ToEnum<T>(this string s) where T : Enum => !string.IsNullOrEmpty(s) ? (T)Enum.Parse(typeof(T), s, true) : default;
+
+    public static bool FindAndRemove(ref string s, string check)
+    {
+        if (s.Contains(check))
+        {
+            s = s.Replace(check, string.Empty);
+            return true;
+        }
+
+        return false;
+    }
+    public static bool ToBool(this string s) => bool.Parse(s);
+    public static bool TryToBool(this string s, bool default_value) => bool.TryParse(s, out bool value) ? value : default_value;
+    public static int TryToInt(this string s, int default_value) => int.TryParse(s, out int value) ? value : default_value;
+    public static string ToLowerString<T>(this T s) => (s?.ToString() ?? "").ToLowerInvariant();
+    public static string ToUpperString<T>(this T s) => (s?.ToString() ?? "").ToUpperInvariant();
+
+    private static readonly Regex _versionRegex = new("[0-9]+\\.[0-9]+\\.[0-9]+", RegexOptions.Compiled);
+    private static readonly Regex _versionLongRegex = new("[a-zA-Z]?[0-9]+\\.[0-9]+\\.[0-9]+-[0-9]+-[0-9a-zA-Z]*", RegexOptions.Compiled);
+
+    public static Version TryExtractVersion(this string version_string)
+    {
+        Version version = new();
+
+        try
+        {
+            if (!string.IsNullOrWhiteSpace(version_string))
+            {
+                var match = _versionRegex.Match(version_string);
+                if (match.Success)
+                {
+                    version = new Version(match.Value);
+                }
+            }
+        }
+        catch (Exception) { /* ignored */ }
+
+        return version;
+    }
+
+    public static string ExtractLongVersion(this string version_string)
+    {
+        try
+        {
+            if (!string.IsNullOrWhiteSpace(version_string))
+            {
+                var match = _versionLongRegex.Match(version_string);
+                if (match.Success)
+                {
+                    return match.Value;
+                }
+            }
+        }
+        catch (Exception) { /* ignored */ }
+
+        return string.Empty;
+    }
+}

@@ -1,0 +1,6 @@
+namespace TelroFen.Lib.Communication.Protocols.VLB;
+
+public class VLB_MessageWriteRequest: VLB_Message
+{
+    
+}
