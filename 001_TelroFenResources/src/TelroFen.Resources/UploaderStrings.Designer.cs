@@ -365,6 +365,24 @@ namespace TelroFen.Resources {
             }
         }
         
+        public static string IDS_ERROR_INVALID_BMP_FILE {
+            get {
+                return ResourceManager.GetString("IDS_ERROR_INVALID_BMP_FILE", resourceCulture);
+            }
+        }
+        
+        public static string IDS_ERROR_VALIDATING_FILE {
+            get {
+                return ResourceManager.GetString("IDS_ERROR_VALIDATING_FILE", resourceCulture);
+            }
+        }
+        
+        public static string IDS_FAILED_PROCESSING_FM8 {
+            get {
+                return ResourceManager.GetString("IDS_FAILED_PROCESSING_FM8", resourceCulture);
+            }
+        }
+        
         public static string IDS_FIRMWARE_VERSION {
             get {
                 return ResourceManager.GetString("IDS_FIRMWARE_VERSION", resourceCulture);
@@ -404,6 +422,12 @@ namespace TelroFen.Resources {
         public static string IDS_HISTORY_GROUP {
             get {
                 return ResourceManager.GetString("IDS_HISTORY_GROUP", resourceCulture);
+            }
+        }
+        
+        public static string IDS_INVALID_FM8 {
+            get {
+                return ResourceManager.GetString("IDS_INVALID_FM8", resourceCulture);
             }
         }
         
@@ -773,9 +797,39 @@ namespace TelroFen.Resources {
             }
         }
         
+        public static string IDS_UPLOAD_APLICATION {
+            get {
+                return ResourceManager.GetString("IDS_UPLOAD_APLICATION", resourceCulture);
+            }
+        }
+        
+        public static string IDS_UPLOAD_FONT {
+            get {
+                return ResourceManager.GetString("IDS_UPLOAD_FONT", resourceCulture);
+            }
+        }
+        
+        public static string IDS_UPLOAD_IMAGE {
+            get {
+                return ResourceManager.GetString("IDS_UPLOAD_IMAGE", resourceCulture);
+            }
+        }
+        
+        public static string IDS_UPLOAD_LUA {
+            get {
+                return ResourceManager.GetString("IDS_UPLOAD_LUA", resourceCulture);
+            }
+        }
+        
         public static string IDS_UPLOAD_NOTICE {
             get {
                 return ResourceManager.GetString("IDS_UPLOAD_NOTICE", resourceCulture);
+            }
+        }
+        
+        public static string IDS_UPLOAD_PACKAGE {
+            get {
+                return ResourceManager.GetString("IDS_UPLOAD_PACKAGE", resourceCulture);
             }
         }
         
@@ -854,6 +908,12 @@ namespace TelroFen.Resources {
         public static string IDS_UPLOAD_TITLE {
             get {
                 return ResourceManager.GetString("IDS_UPLOAD_TITLE", resourceCulture);
+            }
+        }
+        
+        public static string IDS_UPLOAD_ZIGBEE {
+            get {
+                return ResourceManager.GetString("IDS_UPLOAD_ZIGBEE", resourceCulture);
             }
         }
         

@@ -74,7 +74,7 @@ public static class DeviceContextExtensions
 
             byte[] requestData = VLB_Commands.GetPointRequest(SerialPortComm.COM_PORT_ADDRESS, pointId).Encode(protocol);
             Result<VLB_Message, Exceptions.TelroFenException> sp_result = await serialComPort.Request(requestData, 5000);
-            if (!sp_result.IsSuccess || sp_result.Value.ToVLB_MessageReadResponse().Status != (byte)VLB_ErrorCode.NoError)
+            if (!sp_result.IsSuccess || sp_result.Value.ToVLB_MessageReadResponse().Status != (byte)VLB_ErrorCode.VLB_ERROR_NONE)
             {
                 errorOccured = true;
                 error?.Invoke(context, dbPoint, sp_result.IsSuccess ? (VLB_ErrorCode?)sp_result.Value.ToVLB_MessageReadResponse().Status : null, requestData);
@@ -179,7 +179,7 @@ public static class DeviceContextExtensions
 
                     byte[] requestData = VLB_Commands.WritePointRequest(SerialPortComm.COM_PORT_ADDRESS, pointId, value, true).Encode(protocol);
                     Result<VLB_Message, Exceptions.TelroFenException> sp_result = await serialComPort.Request(requestData, 5000);
-                    if (!sp_result.IsSuccess || sp_result.Value.ToVLB_MessageWriteResponse().Status != (byte)VLB_ErrorCode.NoError)
+                    if (!sp_result.IsSuccess || sp_result.Value.ToVLB_MessageWriteResponse().Status != (byte)VLB_ErrorCode.VLB_ERROR_NONE)
                     {
                         vlbErrorCode = sp_result.IsSuccess ? (VLB_ErrorCode?)sp_result.Value.ToVLB_MessageWriteResponse().Status : null;
                         errorOccured = true;

@@ -85,8 +85,8 @@ public class ValidationWifiDateTimeEnabledConditionalRequiredAttribute : Validat
 
         if (obj.NTPEnabled && validationContext.DisplayName == "Server")
         {
-            value!.ToString()!.IsValidDomain();
-            return ValidationResult.Success!;
+            if (!value!.ToString()!.IsValidDomain())
+                return new ValidationResult($"{validationContext.MemberName} {value} not valid");
         }
 
         return ValidationResult.Success!;

@@ -383,7 +383,7 @@ namespace TelroFen.Lib.ControlFlows
                 //we force detection of ZigBee so we have current presence state
                 var resultPresence = await DetectZigbee().ConfigureAwait(false);
 
-                if (resultPresence.IsFailure || (resultPresence.Value == ZigbeePresence.ZIGBEE_PRESENCE_MISSING) || (resultPresence.Value == ZigbeePresence.ZIGBEE_PRESENCE_UNKNOWN))
+                if (resultPresence.IsFailure || (resultPresence.Value == ZigbeePresence.ZIGBEE_PRESENCE_NONE) || (resultPresence.Value == ZigbeePresence.ZIGBEE_PRESENCE_UNKNOWN))
                 {
                     //we force uploading event - to publish UI and reporting
                     var eventUploadingStep = ControlFlowFileTransferProgressEvent.Create(step, BlockCounter.Empty, BlockCounter.Empty);
@@ -430,7 +430,7 @@ namespace TelroFen.Lib.ControlFlows
             switch (_deviceContext.SerialPortComm.Who.CurrentCommandProcessor)
             {
                 case CommandProcessor.CMD_PROCESSOR_APP:
-                    var bbResult = await SwitchModeVLB(VLB_Commands.GoToAutoBootloader()).ConfigureAwait(false);
+                    var bbResult = await SwitchModeVLB(VLB_Commands.GoToAutoBootloader(SerialPortComm.COM_PORT_ADDRESS)).ConfigureAwait(false);
 
                     //Add some delay so that who info is valid
                     await Task.Delay(2000).ConfigureAwait(false);
@@ -465,7 +465,7 @@ namespace TelroFen.Lib.ControlFlows
 
         private async Task<Result> GoToMiniBootloader()
         {
-            var bbResult = await SwitchModeVLB(VLB_Commands.GoToMiniBootloader()).ConfigureAwait(false);
+            var bbResult = await SwitchModeVLB(VLB_Commands.GoToMiniBootloader(SerialPortComm.COM_PORT_ADDRESS)).ConfigureAwait(false);
 
             //Add some delay so that who info is valid
             await Task.Delay(2000).ConfigureAwait(false);

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using CSharpFunctionalExtensions;
 using System.Drawing;
 using Microsoft.Extensions.Localization;
 using Redbus.Interfaces;
@@ -202,7 +203,7 @@ public class DeviceManager : IDisposable
             await Loader.ExtractArchive(updateInfo.BootLoader);
         }
 
-        if (configuration.StandbyImage.Type != StandbyImageOptionType.Nothing)
+        if (configuration.StandbyImage.Type != StandbyImageOptionType.None)
         {
             Bitmap image;
             if (configuration.StandbyImage.Type == StandbyImageOptionType.File)
@@ -339,7 +340,7 @@ public class DeviceManager : IDisposable
 
     public async Task<Result<DeviceId>> RemoveDevice(DeviceId id)
     {
-        using var _ = _deviceIdLock.WaitAndScope();
+        using var idLock = _deviceIdLock.WaitAndScope();
         {
             if (id != null && _deviceContexts.ContainsKey(id))
             {

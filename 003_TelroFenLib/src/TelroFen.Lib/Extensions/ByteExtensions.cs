@@ -6,7 +6,7 @@ namespace TelroFen.Lib.Extensions;
 
 public static class ByteExtensions
 {
-    public const string BASE64_BMP_PREFIX = "data:image/bpm;base64, ";
+    public const string BASE64_BMP_PREFIX = "data:image/bmp;base64,";
 
     public static string ToBase64BMP(this byte[] data)
     {

@@ -26,7 +26,7 @@ public static class SerialPortCommExtensions
     private const string PLATFORM_PREFIX = "Platform: ";
     private const string REVISION_PREFIX = "(Revision ";
 
-    public static ThermostatConfiguration ExtractThermostatInfo(string textResponse)
+    public static ThermostatConfiguration ExtractThermostatInfo(this string textResponse)
     {
         if (textResponse.IndexOf(PLATFORM_PREFIX) != -1 && textResponse.IndexOf(REVISION_PREFIX) != -1)
         {
@@ -107,7 +107,7 @@ public static class SerialPortCommExtensions
                 Model = model,
                 Platform = platform.ToString(),
                 AutobootloaderVersion = autobootloaderVersion,
-                WifiStatus = isWifiConnected ? WifiStatus.Candidate : WifiStatus.None,
+                WifiStatus = isWifiConnected ? WifiStatus.PresentNotAuthenticated : WifiStatus.NotPresent,
                 DownloadLogEnabled = downloadLogEnabled
             };
         }

@@ -6,6 +6,14 @@ namespace TelroFen.Lib.Utils
     {
     }
 
+    public interface ICRC_16 : ICRC<ushort>
+    {
+    }
+
+    public interface ICRC_8 : ICRC<byte>
+    {
+    }
+
     public class CRC16_CCITT_XModem : ICRC_16
     {
         protected const ushort INITIAL_VALUE = 0;

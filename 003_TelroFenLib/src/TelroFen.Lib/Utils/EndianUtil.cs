@@ -15,7 +15,7 @@ namespace TelroFen.Lib.Utils
             ;
         }
 
-        public static short SwapEndian(short value)
+        public static short SwapEndian(this short value)
         {
             return (short)SwapEndian((ushort)value);
         }

@@ -9,6 +9,8 @@ public static class StringExtensions
     public static int ToInt(this string s) => int.Parse(s);
 
     public static bool IsInt(this string s) => int.TryParse(s, out _);
+    public static bool IsValidIp(this string s) => Regex.IsMatch(s, @"^((25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d)\.){3}(25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d)$");
+    public static bool IsValidDomain(this string s) => Uri.CheckHostName(s) is UriHostNameType.Dns or UriHostNameType.IPv4;
     public static short ToInt16(this string s) => short.Parse(s);
     public static T ToEnum<T>(this string s) where T : Enum => !string.IsNullOrEmpty(s) ? (T)Enum.Parse(typeof(T), s, true) : default;
 

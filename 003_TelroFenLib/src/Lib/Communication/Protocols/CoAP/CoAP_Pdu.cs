@@ -124,6 +124,6 @@ public class CoAP_Pdu : ICoapNetLoggerSink
             _                              => Serilog.Events.LogEventLevel.Verbose,
         };
 
-        _logger?.Write(level, log.ToString() ?? log.Message);
+        _logger?.Write(level, log.Message);
     }
 }

@@ -104,7 +104,7 @@ public class VLB_Who: IVLB_Who
         if (StringExtensions.FindAndRemove(ref info, READY_TO_RCV_FILE)) 
             return GammaResponse.GAMMA_RESP_READY_TO_RCV_FILE;
         if (StringExtensions.FindAndRemove(ref info, RESP_XFER_SIZE_ERR)) 
-            return GammaResponse.GAMMA_RESP_XFER_ERR;
+            return GammaResponse.GAMMA_RESP_XFER_SIZE_ERR;
         if (StringExtensions.FindAndRemove(ref info, PACKAGE_VALIDATION_OK)) 
             return GammaResponse.GAMMA_RESP_PACKAGE_VALID;
         if (StringExtensions.FindAndRemove(ref info, PACKAGE_VALIDATION_BAD)) 

@@ -15,5 +15,7 @@ public enum VLB_ErrorCode : byte
     VLB_ERROR_COMMAND_FAILED = 10,
     VLB_ERROR_RESTRICTED_ACCESS = 11,
     VLB_ERROR_CMD_UNPARSABLE = 253,
-    VLB_ERROR_CMD_SPECIFIC_RESPONSE_ALREADY_SENT = 254
+    VLB_ERROR_CMD_SPECIFIC_RESPONSE_ALREADY_SENT = 254,
+    // Not a device code: a point id that cannot be parsed or a point type that cannot be written
+    OptMiscPointWriteError = 255
 }

@@ -66,7 +66,7 @@ public class WifiHelper
 
         var message2 = message.ToVLB_MessageReadResponse();
 
-        if (message2.StatusEnum != VLB_STATUS.VLB_STATUS_SUCCESS)
+        if (message2.StatusEnum != VLB_ErrorCode.VLB_ERROR_NONE)
             return TelroFenExceptions.Generic($"Reply message from device for Wifi Tx Request Status error: {message.CommandType} when sending: {code}, {token} on uri: {uri} status: {message2.StatusEnum}");
         
         return message2.Payload;
@@ -83,7 +83,7 @@ public class WifiHelper
             return TelroFenExceptions.Generic("Expected a Wifi RX message", message2.Error);
        
         if (message2.Value.CommandTypeEnum != VLB_COMMAND.VLB_COMMAND_WIFI_RX)
-            return TelroFenExceptions.Generic("Expected a Wifi RX message", message2.Error);
+            return TelroFenExceptions.Generic($"Expected a Wifi RX message, got {message2.Value.CommandType}");
         
         var coapresult = _coapPdu.FromPduData(message2.Value.Payload);
         
@@ -238,17 +238,17 @@ public class WifiHelper
 
 	public async Task<Result<String, TelroFenException>> GetNewSalt(SerialPortComm port)
     {
-        var bnd = await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_SALT_AFTER_USER_UPDATE, "salt", JsonNode.Parse("{}").AsObject());
+        var bnd = await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_SALT_NEW, "salt", JsonNode.Parse("{}").AsObject());
         var bnd2 = await ContinueWithWifiRx(port,bnd);
         
-        return ParseJsonAndExtract(bnd2,CoapMessageCodes.Content,COAP_TOKEN.COAP_TOKEN_SALT_AFTER_USER_UPDATE, (x => WifiJsonObjectExtension.ExtractSalt(x)));
+        return ParseJsonAndExtract(bnd2,CoapMessageCodes.Content,COAP_TOKEN.COAP_TOKEN_SALT_NEW, (x => WifiJsonObjectExtension.ExtractSalt(x)));
     }
     
     
     public async Task<Result<ResultEmpty, TelroFenException>> PostUser(SerialPortComm port, JsonObject payload)
         => Validate(CoapMessageCodes.Changed, 
             COAP_TOKEN.COAP_TOKEN_POST_USER, 
-            await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_POST_USER, "user", payload)
+            await MakeTxPostRequest(port, COAP_TOKEN.COAP_TOKEN_POST_USER, "user", payload)
                 .Bind(token => ContinueWithWifiRx(port, token)));
     
     

@@ -517,12 +517,12 @@ public class SerialPortComm : IDisposable
 						continue;
 					}
 
-					currentData.Concat(buff);
+					currentData = currentData.Concat(buff);
 					// Check for who identification
 					Who.ParseData(ref currentData);
 					if (currentData.Length > 1024)
 					{
-						currentData.Right(-512);
+						currentData = currentData.Right(-512);
 					}
 
 					if (Enum.IsDefined(typeof(ASCII_Code), buff[0]))

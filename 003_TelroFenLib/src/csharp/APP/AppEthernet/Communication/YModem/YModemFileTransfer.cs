@@ -374,8 +374,8 @@ namespace TelroFen.Lib.Communication.YModem
                 }
                 else
                 {
-                    YModemBlockHelper.ValidateBatchEndingFileStart(endPacketResponse.Value.Data);
-                    if (endPacketResponse.IsFailure)
+                    var endBatchResult = YModemBlockHelper.ValidateBatchEndingFileStart(endPacketResponse.Value.Data);
+                    if (endBatchResult.IsFailure)
                     {
                         logger.Warning($"[com{_port.Port}] We did not received the YModem end batch file header.");
                     }

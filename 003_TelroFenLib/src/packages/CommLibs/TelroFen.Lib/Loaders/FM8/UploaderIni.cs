@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using CSharpFunctionalExtensions;
 using IniParser;
 using IniParser.Model;
+using IniParser.Parser;
 using TelroFen.Lib.Devices;
 using TelroFen.Lib.Exceptions;
 using TelroFen.Lib.Extensions;
@@ -32,6 +33,7 @@ public class UploaderIni
     private UploaderIni(string iniContent)
 	{
 		var parser = new IniDataParser();
+		parser.Configuration.AllowCreateSectionsOnFly = false;
 		_iniData = parser.Parse(iniContent);
 	}
 
@@ -74,8 +76,8 @@ public class UploaderIni
     public UploaderIniConfig[] GetConfigs()
     {
         return _iniData.Sections
-                .Where(section => section.Properties.Any(p => _regexPlatformModels.IsMatch(p.Key)))
-                .Select(section => GetCurrentConfig(section.Name).Value)
+                .Where(section => section.Keys.Any(p => _regexPlatformModels.IsMatch(p.KeyName)))
+                .Select(section => GetCurrentConfig(section.SectionName).Value)
                 .Distinct()
                 .ToArray();
     }
@@ -83,10 +85,10 @@ public class UploaderIni
     public IEnumerable<UploaderIniConfig> GetUpdatesForPlatform(int platform)
     {
         return _iniData.Sections
-            .Where(section => section.Properties.Any(p =>
-                _regexPlatformModels.IsMatch(p.Key) &&
+            .Where(section => section.Keys.Any(p =>
+                _regexPlatformModels.IsMatch(p.KeyName) &&
                 p.Value.StartsWith($"{platform},")))
-            .Select(section => GetCurrentConfig(section.Name).Value)
+            .Select(section => GetCurrentConfig(section.SectionName).Value)
             .Distinct()
             .ToArray();
     }
@@ -97,11 +99,11 @@ public class UploaderIni
         var platformModelWildcard = $"{platform},*";
 
         return _iniData.Sections
-            .Where(section => section.Properties.Any(p =>
-                _regexPlatformModels.IsMatch(p.Key)
+            .Where(section => section.Keys.Any(p =>
+                _regexPlatformModels.IsMatch(p.KeyName)
                 && (p.Value == platformModel || p.Value == platformModelWildcard)
             ))
-            .Select(section => GetCurrentConfig(section.Name).Value)
+            .Select(section => GetCurrentConfig(section.SectionName).Value)
             .Distinct()
             .ToArray();
     }
@@ -119,7 +121,7 @@ public class UploaderIni
         var package = config["Package"];
 
         var platformModels = config
-            .Where(property => _regexPlatformModels.IsMatch(property.Key))
+            .Where(property => _regexPlatformModels.IsMatch(property.KeyName))
             .Select(p => p.Value)
             .ToList();
 
@@ -136,13 +138,13 @@ public class UploaderIni
             VCM = config["VCM"],
             Package = config["Package"],
             PackageVersion = package.TryExtractVersion(),
-            PackageDowngradeCheck = config["PackageDowngradeCheck"].TryToBool(),
+            PackageDowngradeCheck = config["PackageDowngradeCheck"].TryToBool(false),
             BackupRestoreContract = config["BackupRestoreContract"],
             ScreenImageDetails = GetScreenImageDetails(config)
 		};
 	}
 
-	private ScreenImageDetails GetScreenImageDetails(PropertyCollection config)
+	private ScreenImageDetails GetScreenImageDetails(KeyDataCollection config)
 	{
         var screenProperty = config[_screenDetails];
         if (string.IsNullOrEmpty(screenProperty)) return null ;

@@ -70,17 +70,17 @@ public class VLB_Commands
 
     public static VLB_MessageWriteRequest WriteDisplayString(byte com_address, string value)
     {
-        return WritePointRequest(com_address, VLB_DB_ID.VLB_DB_ID_DISPLAY_TXT, System.Text.Encoding.ASCII.GetBytes(value), false);
+        return WritePointRequest(com_address, VLB_DB_ID.VLB_DB_ID_DISPLAY_STRING, System.Text.Encoding.ASCII.GetBytes(value), false);
     }
 
     public static VLB_MessageReadRequest GetPlatformRequest(byte com_address)
     {
-        return GetReadRequest(com_address, VLB_DB_ID.VLB_DB_ID_PLATFORM_ID, VLB_DB_Property.VLB_DB_PROPERTY_TOP_LEVEL);
+        return GetReadRequest(com_address, VLB_DB_ID.VLB_DB_ID_PLATFORM, VLB_DB_Property.VLB_DB_PROPERTY_TOP_LEVEL);
     }
 
     public static VLB_MessageReadRequest GetModelRequest(byte com_address)
     {
-        return GetReadRequest(com_address, VLB_DB_ID.VLB_DB_ID_PROD_TYPE_ID, VLB_DB_Property.VLB_DB_PROPERTY_TOP_LEVEL);
+        return GetReadRequest(com_address, VLB_DB_ID.VLB_DB_ID_MODEL, VLB_DB_Property.VLB_DB_PROPERTY_TOP_LEVEL);
     }
 
     public static VLB_MessageReadRequest GetApplicationInfo(byte comAddress)
