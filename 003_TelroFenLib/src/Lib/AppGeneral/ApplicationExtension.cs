@@ -34,7 +34,7 @@ public static class ApplicationExtension
     /// Returns the current logger instance, or creates a new one if it doesn't exist.
     /// </summary>
     /// <param name="configuration">The configuration object for configuring the logger.</param>
-    public static ILogger GetLogger(IConfiguration configuration)
+    public static ILogger GetLogger(this IConfiguration configuration)
     {
         _currentLogger ??= new LoggerConfiguration().ReadFrom
                                                     .Configuration(configuration)

@@ -64,7 +64,7 @@ namespace TelroFen.Lib.ControlFlows
 
         #region Public package steps processing
 
-        public async Task<Result> ProcessPackageSteps(IList<PackageStep> steps, CancellationToken cancellationToken)
+        public async Task<Result> ProcessPackageSteps(IList<PackageStep> steps, CancellationToken cancellationToken = default)
         {
             for (int i = 0; i < steps.Count; i++)
             {

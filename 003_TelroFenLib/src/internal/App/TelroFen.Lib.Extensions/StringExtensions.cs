@@ -27,6 +27,14 @@ public static class StringExtensions
     public static bool ToBool(this string s) => bool.Parse(s);
     public static bool TryToBool(this string s, bool default_value) => bool.TryParse(s, out bool value) ? value : default_value;
     public static int TryToInt(this string s, int default_value) => int.TryParse(s, out int value) ? value : default_value;
+    public static int? TryToInt(this string s) => int.TryParse(s, out int value) ? value : null;
+
+    /// <summary>A point id such as "0x2012" read as the enum member with that value, or null.</summary>
+    public static TEnum? FromHexStringValue<TEnum, TUnderlying>(this string s) where TEnum : struct, Enum
+    {
+        try { return (TEnum)Enum.ToObject(typeof(TEnum), System.ComponentModel.TypeDescriptor.GetConverter(typeof(TUnderlying)).ConvertFromInvariantString(s)!); }
+        catch (Exception) { return null; }
+    }
     public static string ToLowerString<T>(this T s) => (s?.ToString() ?? "").ToLowerInvariant();
     public static string ToUpperString<T>(this T s) => (s?.ToString() ?? "").ToUpperInvariant();
 

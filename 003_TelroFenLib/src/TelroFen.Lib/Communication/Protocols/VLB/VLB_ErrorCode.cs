@@ -14,6 +14,8 @@ public enum VLB_ErrorCode : byte
     VLB_ERROR_INVALID_PROPRTY_ID = 9,
     VLB_ERROR_COMMAND_FAILED = 10,
     VLB_ERROR_RESTRICTED_ACCESS = 11,
+    // Not a device code: the device did not answer
+    LOCAL_ERROR_LISTENING_FAILED = 252,
     VLB_ERROR_CMD_UNPARSABLE = 253,
     VLB_ERROR_CMD_SPECIFIC_RESPONSE_ALREADY_SENT = 254,
     // Not a device code: a point id that cannot be parsed or a point type that cannot be written
