@@ -103,6 +103,7 @@ public static class MauiProgram
                                  return res;
                              })
                .RegisterServices(configuration);
+        if (!OperatingSystem.IsWindows()) builder.Services.AddSingleton<TelroFen.Lib.Communication.SerialPort.ISerialPortHardwarePlatform, SerialPortLinks.SerialPortHardwareLinks>();
 
         logger.Error("Build Application");
         MauiApp app = builder.Build();

@@ -101,3 +101,25 @@ namespace Microsoft.Maui.ApplicationModel
         public FeatureNotSupportedException(string? message) : base(message) { }
     }
 }
+
+namespace Microsoft.Maui.ApplicationModel
+{
+    /// <summary>The UI thread is the one that runs Microsoft.UI.Xaml.Application.Start. Before it runs (tests), the caller's thread stands for it.</summary>
+    public static class MainThread
+    {
+        public static bool IsMainThread => Dispatching.Dispatcher.IsMainThread;
+
+        public static Task InvokeOnMainThreadAsync(Func<Task> funcTask)
+        {
+            if (IsMainThread || !Dispatching.Dispatcher.IsRunning)
+                return funcTask();
+            var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            Dispatching.Dispatcher.Main.Dispatch(async () =>
+            {
+                try { await funcTask(); done.SetResult(); }
+                catch (Exception e) { done.SetException(e); }
+            });
+            return done.Task;
+        }
+    }
+}

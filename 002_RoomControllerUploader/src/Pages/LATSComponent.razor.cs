@@ -112,7 +112,7 @@ public partial class LATSComponent : BaseComponent
         catch (Exception e)
         {
             _logger.LogException(e);
-            DisplayToast("FILE_LOAD_FAILURE", BSColor.Danger);
+            DisplayToast("FILE_LOAD_FAIL", BSColor.Danger);
         }
 
         await StateHasChangedAsync();

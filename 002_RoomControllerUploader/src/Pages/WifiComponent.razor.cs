@@ -216,7 +216,7 @@ namespace RoomControllerUploader.Pages
         private async Task SetUiDisabled()
         {
             WifiNotReady = !IsValidForWifiUpload;
-            WifiMultipleDevicesDisabled = Manager.SelectedDeviceContexts.Count(d => d.Thermostat.WifiStatus == WifiStatus.Disabled) > 1;
+            WifiMultipleDevicesDisabled = Manager.SelectedDeviceContexts.Count(d => d.Thermostat.WifiStatus == WifiStatus.PresentAuthenticated) > 1;
 
             if (WifiMultipleDevicesDisabled)
             {

@@ -13,8 +13,8 @@ public record CustomStandbyImageConfig(
 
 public class StandbyImageLoader
 {
-    private const string RESOURCE_FOLDER = ".\\Resources\\StandbyImages";
-    private const string JSON_FILE = ".\\Resources\\StandbyImages\\CustomStandbyImages.json";
+    private static readonly string RESOURCE_FOLDER = Path.Combine(".", "Resources", "StandbyImages");
+    private static readonly string JSON_FILE = Path.Combine(RESOURCE_FOLDER, "CustomStandbyImages.json");
     public const int DEFAULT_WIDTH = 240;
     public const int DEFAULT_HEIGHT = 320;
     private StandbyImageLoader(IList<CustomStandbyImageConfig> images)

@@ -134,7 +134,7 @@ namespace RoomControllerUploader.Pages
 
         private bool IsDeviceSelectable(string platform)
         {
-            return IsDeviceSelectable(platform.TryToInt());
+            return IsDeviceSelectable(platform.TryToInt(0));
         }
 
         private bool IsDeviceSelectable(int platform)
@@ -235,7 +235,7 @@ namespace RoomControllerUploader.Pages
                 return;
             }
 
-            _selectedDeviceContext!.Thermostat.WifiStatus = WifiStatus.Configured;
+            _selectedDeviceContext!.Thermostat.WifiStatus = WifiStatus.PresentAuthenticated;
             _selectedDeviceContext = null;
 
             await _modalUserAuthenticationUpload.HideAsync();
@@ -621,7 +621,7 @@ namespace RoomControllerUploader.Pages
             builder.CloseComponent();
             builder.CloseElement();
 
-            if (deviceContext.Thermostat.WifiStatus.In(WifiStatus.NotConfigured, WifiStatus.Configured))
+            if (deviceContext.Thermostat.WifiStatus.In(WifiStatus.PresentNotAuthenticated, WifiStatus.PresentAuthenticated))
             {
                 RenderWifiModule(builder, 51, deviceContext);
             }
@@ -636,16 +636,16 @@ namespace RoomControllerUploader.Pages
         {
             return status switch
             {
-                PortStatus.Ok => "fa-solid fa-check icon",
-                PortStatus.Error => "fa-solid fa-xmark icon",
-                PortStatus.Warning => "fa-solid fa-exclamation icon",
+                PortStatus.Ready => "fa-solid fa-check icon",
+                PortStatus.UsbDisabled => "fa-solid fa-xmark icon",
+                PortStatus.Incompatible => "fa-solid fa-exclamation icon",
                 _ => null
             };
         }
 
         private void RenderWifiModule(RenderTreeBuilder builder, int sequence, DeviceContext deviceContext)
         {
-            var needsAuthentication = deviceContext.Thermostat.WifiStatus == WifiStatus.NotConfigured;
+            var needsAuthentication = deviceContext.Thermostat.WifiStatus == WifiStatus.PresentNotAuthenticated;
             var module = deviceContext.Wifi.Module;
             var unknown = LocalizedText("IDS_WIFI_MODULE_UNKNOWN");
 

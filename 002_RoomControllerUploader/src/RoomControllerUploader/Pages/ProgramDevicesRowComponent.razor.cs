@@ -235,14 +235,14 @@ public class ProgramDeviceRowComponent : BaseComponent
         var serialPortComm = deviceContext.SerialPortComm;
         var points = new Dictionary<VLB_DB_ID, byte[]>
         {
-            { VLB_DB_ID.CC_ADDRESS_GROUP, device.CcAddressGroup },
-            { VLB_DB_ID.CC_ADDRESS_UNIT, device.CcAddressUnit },
-            { VLB_DB_ID.DEVICE_CONFIGURATION_IN_CSV_FORMAT_STRING, ASCIIEncoding.UTF8.GetBytes(device.CsvLatsString) },
-            { VLB_DB_ID.ESP_SUPERSLOW, device.EspSlowBytes },
-            { VLB_DB_ID.ESP_LOW, device.EspLowBytes },
-            { VLB_DB_ID.ESP_MEDIUM, device.EspMediumBytes },
-            { VLB_DB_ID.ESP_HIGH, device.EspHighBytes },
-            { VLB_DB_ID.ESP_POWER, device.EspPowerBytes }
+            { VLB_DB_ID.VLB_DB_ID_AV_CC_ADDRESS_GROUP, device.CcAddressGroup },
+            { VLB_DB_ID.VLB_DB_ID_AV_CC_ADDRESS_UNIT, device.CcAddressUnit },
+            { VLB_DB_ID.VLB_DB_ID_CSV_LATS_STRING, ASCIIEncoding.UTF8.GetBytes(device.CsvLatsString) },
+            { VLB_DB_ID.VLB_DB_ID_AV_ESP_SLOW, device.EspSlowBytes },
+            { VLB_DB_ID.VLB_DB_ID_AV_ESP_LOW, device.EspLowBytes },
+            { VLB_DB_ID.VLB_DB_ID_AV_ESP_MEDIUM, device.EspMediumBytes },
+            { VLB_DB_ID.VLB_DB_ID_AV_ESP_HIGH, device.EspHighBytes },
+            { VLB_DB_ID.VLB_DB_ID_AV_ESP_POWER, device.EspPowerBytes }
         };
 
         var failedMessages = new Dictionary<VLB_DB_ID, VLB_ErrorCode>();
@@ -252,7 +252,7 @@ public class ProgramDeviceRowComponent : BaseComponent
         {
             byte[] request_bytes =
                     VLB_Commands
-                        .WritePointRequest(SerialPortComm.COM_PORT_ADDRESS, point.Key, point.Value, promiscuous: true)
+                        .WritePointRequest(SerialPortComm.COM_PORT_ADDRESS, point.Key, point.Value, persistent: true)
                         .Encode(_protocol);
 
             var response_result = await serialPortComm.Request(request_bytes, 5000);
@@ -330,7 +330,7 @@ public class ProgramDeviceRowComponent : BaseComponent
         await Model.DeviceContext.PushThermostatContract(Configuration, _protocol, uploadFileContract,
             (context, count) =>
             {
-                GlobalEventBus.Publish(new HistoryEvent(HistoryEvenSeverity.INFO, "IDS_SAVE_RESTORE_RESTORE_START", context.Port, count));
+                GlobalEventBus.Publish(new HistoryEvent(HistoryEvenSeverity.Info, "IDS_SAVE_RESTORE_RESTORE_START", context.Port, count));
             }, async (context, current, of) =>
             {
                 Model.NbPointsFmb = of;
@@ -343,7 +343,7 @@ public class ProgramDeviceRowComponent : BaseComponent
             {
                 _logger.Error($"Configure contract error: {status} com{context.Port} DBPointID:{point.Id} request:{requestData.ToHex()} requestLiteral: {ASCIIEncoding.UTF8.GetString(requestData)}");
                 Model.FailedPointIds.AddOrUpdate((UInt16)new System.ComponentModel.UInt16Converter().ConvertFromString(point.Id), status.ToString());
-                GlobalEventBus.Publish(new HistoryEvent(HistoryEvenSeverity.ERROR, $"IDS_SAVE_RESTORE_RESTORE_{status}", context.Port, point.Id, point.Min, point.Max, point.Value));
+                GlobalEventBus.Publish(new HistoryEvent(HistoryEvenSeverity.Error, $"IDS_SAVE_RESTORE_RESTORE_{status}", context.Port, point.Id, point.Min, point.Max, point.Value));
             }, async (context, result) =>
             {
                 if (result.IsSuccess || Model.FailedPointIds.IsEmpty())
@@ -389,7 +389,7 @@ public class ProgramDeviceRowComponent : BaseComponent
         if (latsResult.IsFailure)
         {
             Model.IsLastRunSuccess = false;
-            Model.ActionInfoDetailsKey = "IDS_CANT_RESTORE_";
+            Model.ActionInfoDetailsKey = "IDS_CANT_RESTORE_LATS_VLB_DB_ID_FAILED";
             latsResult.Error.ForEach(x => Model.FailedPointIds.Add((ushort)x.Key, x.Value.ToString()));
             TelroFenExceptions.LatsVlbDbIdFailed(latsResult.Error.Select(x => x.Key).ToList(), Model.DeviceContext.Port);
         }

@@ -346,7 +346,7 @@ namespace RoomControllerUploader.Pages
                 _protocol,
                 (context, count) =>
                 {
-                    GlobalEventBus.Publish(new HistoryEvent(HistoryEvenSeverity.Info, "SAVE_START", context.Port,
+                    GlobalEventBus.Publish(new HistoryEvent(HistoryEvenSeverity.Info, "IDS_SAVE_RESTORE_SAVE_START", context.Port,
                         count));
                 },
                 async (context, current, of) =>

@@ -151,9 +151,9 @@ public partial class UpgradeComponent : BaseComponent
 
 	private void EventBusOnLuaFileChanged(LuaFileEvent evt)
 	{
-		if (evt.Type == LuaOptionType.Custom)
+		if (evt.Type == LuaOptionType.File)
 		{
-			_luaFileByCustomDisabled = evt.Type == LuaOptionType.Custom;
+			_luaFileByCustomDisabled = evt.Type == LuaOptionType.File;
 			Configuration.Upgrade.Lua = false;
 		}
 

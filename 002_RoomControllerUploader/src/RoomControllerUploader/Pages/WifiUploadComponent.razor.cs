@@ -127,7 +127,7 @@ public class WifiUploadComponent : BaseComponent
     }
 
     public IReadOnlyCollection<DeviceContext> SelectedAuthenticatedWifiDeviceContexts => 
-        Manager.SelectedDeviceContexts.Where(d => d.Thermostat.WifiStatus == WifiStatus.Authenticated).ToArray();
+        Manager.SelectedDeviceContexts.Where(d => d.Thermostat.WifiStatus == WifiStatus.PresentAuthenticated).ToArray();
     
     private async Task OnUploadAction()
     {

@@ -66,6 +66,7 @@ public class MainLayout : LayoutComponentBase
         builder.OpenElement(4, "a");
         builder.AddAttribute(5, "class", "navbar-brand");
         builder.AddAttribute(6, "href", "#");
+        builder.AddAttribute(6, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnShowTestControlsAction));
         builder.AddContent(7, (string)Localizer.GetString("IDS_PROGRAM_TITLE"));
         builder.CloseElement();
 

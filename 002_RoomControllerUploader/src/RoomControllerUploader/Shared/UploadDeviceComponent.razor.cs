@@ -53,10 +53,10 @@ public partial class UploadDeviceComponent : BaseComponent
                }
            }, async ev =>
            {
-               if (ev.Step.State.In(PackageStepState.Success, PackageStepState.Error))
+               if (ev.Step.State.In(PackageStepState.Completed, PackageStepState.CompletedWithError))
                {
                    await _progress.SetPercent(0).ConfigureAwait(false);
-                   await _progress.SetSuccess(ev.Step.State == PackageStepState.Success).ConfigureAwait(false);
+                   await _progress.SetSuccess(ev.Step.State == PackageStepState.Completed).ConfigureAwait(false);
                }
 
                await StateHasChangedAsync().ConfigureAwait(false);

@@ -85,7 +85,7 @@ public class DownloadLogComponent : BaseComponent
 
         // before using control flow object, customize the steps of the package.
         _packageSteps
-            .Single(s => s.Type == PackageStepType.DownloadLog)
+            .Single(s => s.Type == PackageStepType.Logs)
             .CombineFilenameWithFolder($"{DeviceContext.SerialPortComm.Port.ToSimplePort()}-{DateTime.Now:s}.log");
         
         // load files and start donwload the seqouence steps.
@@ -98,10 +98,10 @@ public class DownloadLogComponent : BaseComponent
             async ev =>
             {
                 if (ev.Step.State.In(
-                        PackageStepState.Success, PackageStepState.Error))
+                        PackageStepState.Completed, PackageStepState.CompletedWithError))
                 {
                     await _progress.SetPercent(0).ConfigureAwait(false);
-                    await _progress.SetSuccess(ev.Step.State == PackageStepState.Success).ConfigureAwait(false);
+                    await _progress.SetSuccess(ev.Step.State == PackageStepState.Completed).ConfigureAwait(false);
                 }
 
                 await StateHasChangedAsync().ConfigureAwait(false);

@@ -1,0 +1,46 @@
+using Microsoft.Extensions.DependencyInjection;
+using TelroFen.Lib.Communication.Protocols.VLB;
+using TelroFen.Lib.Communication.Protocols.VLB.Interfaces;
+using TelroFen.Lib.Communication.SerialPort.Comm;
+using TelroFen.Lib.Communication.SerialPort.Monitor;
+using TelroFen.Lib.Devices;
+using TelroFen.Lib.Enums;
+
+namespace TelroFen.Tests;
+
+public class DeviceDetectionTests
+{
+    [Fact]
+    public async Task SimulatedThermostatIsDetectedThenRemoved()
+    {
+        using (ProgramFixture.StartSimulator(41, o => { o.Platform = 12; o.Model = 2; o.Firmware = "G2.0.0-1-abc"; o.Logger = true; }))
+        {
+            var device = await ProgramFixture.WaitForDevice(41);
+            Assert.Equal(("12", 2, "G2.0.0-1-abc", true), (device.Thermostat.Platform, device.Thermostat.Model, device.Thermostat.Firmware, device.Thermostat.DownloadLogEnabled));
+            Assert.Equal(PortStatus.Ready, device.ThermostatStatus);
+        }
+
+        for (var i = 0; i < 50 && ProgramFixture.Manager.AllDeviceContexts.Any(d => d.Port == 41); i++)
+            await Task.Delay(200);
+        Assert.DoesNotContain(ProgramFixture.Manager.AllDeviceContexts, d => d.Port == 41);
+    }
+
+    [Fact]
+    public async Task UsbLockedThermostatIsNotUsable()
+    {
+        var services = ProgramFixture.Services;
+        var monitor = services.GetRequiredService<SerialPortMonitor>();
+        monitor.PauseMonitor();
+        using var simulator = ProgramFixture.StartSimulator(42, o => o.UsbLocked = true);
+
+        var logger = services.GetRequiredService<Serilog.ILogger>();
+        var who = new VLB_Who(new Redbus.EventBus(), logger);
+        using var port = new SerialPortComm(42, logger, ProgramFixture.Manager.WifiHelper, services.GetRequiredService<IVLB_Protocol>(), who);
+
+        var result = await port.DetectWhoIsTalkingAndGetThermostatInfo();
+
+        Assert.True(result.IsFailure);
+        Assert.Equal(CommandProcessor.CMD_PROCESSOR_APP_USB_LOCKED, who.CurrentCommandProcessor);
+        monitor.ResumeMonitor();
+    }
+}
