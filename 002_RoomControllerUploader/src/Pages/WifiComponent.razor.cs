@@ -159,7 +159,7 @@ namespace RoomControllerUploader.Pages
            Result<string, TelroFenException> saveResult = FileDialogs.Save(
                title: Localizer.GetString("IDS_WIFI_SAVE_FILE_TITLE"),
                filters: new Dictionary<string, string>() { { Localizer.GetString("IDS_WIFI_SAVE_RESTORE_FILTERSPEC"), "*.fmb" } },
-               initialDir: Configuration.BackupRestore.LastDirectory,
+               initialDir: Configuration.Wifi.BackupRestore.LastDirectory,
                defExt: "fmb",
                flags: FileDialogFlags.OFN_OVERWRITEPROMPT);
 
@@ -188,7 +188,7 @@ namespace RoomControllerUploader.Pages
             Result<string, TelroFenException> openResult = FileDialogs.Open(
                 title: Localizer.GetString("IDS_WIFI_RESTORE_FILE_TITLE"),
                 filters: new Dictionary<string, string>() { { Localizer.GetString("IDS_WIFI_SAVE_RESTORE_FILTERSPEC"), "*.fmb" } },
-                initialDir: Configuration.BackupRestore.LastDirectory,
+                initialDir: Configuration.Wifi.BackupRestore.LastDirectory,
                 defExt: "fmb",
                 flags: FileDialogFlags.OFN_NONE);
 
@@ -201,7 +201,11 @@ namespace RoomControllerUploader.Pages
 
             try
             {
-                await Configuration.Wifi.Override(File.OpenRead(openResult.Value));
+                if ((await Configuration.Wifi.Override(File.OpenRead(openResult.Value))).IsFailure)
+                {
+                    DisplayToast("IDS_WIFI_MSG_RESTORE_WIFI_FAILED", BSColor.Danger);
+                    return;
+                }
 
                 GlobalEventBus.Publish(WifiConfigurationRestoredEvent.Empty);
 
