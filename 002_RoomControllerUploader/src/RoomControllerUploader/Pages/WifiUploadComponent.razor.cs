@@ -120,6 +120,7 @@ public class WifiUploadComponent : BaseComponent
         SubscriptionTokens.AddMany([
             GlobalEventBus.SubscribeAsync<WifiUploadDeviceCompletedEvent>(EventBusOnWifiUploadDeviceCompleted),
             GlobalEventBus.SubscribeAsync<UIWifiValueChangedEvent>(EventBusOnUIWifiValueChanged),
+            GlobalEventBus.SubscribeAsync<WifiConfigurationRestoredEvent>(_ => SetUploadDisabled()),
             GlobalEventBus.SubscribeAsync<ComPortSelectionChangedEvent>(EventBusOnComPortSelectionChanged),
         ]);
 
