@@ -24,6 +24,7 @@ static class Program
         using var term = System.Runtime.InteropServices.PosixSignalRegistration.Create(
             System.Runtime.InteropServices.PosixSignal.SIGTERM, c => { c.Cancel = true; stop.Set(); });
         stop.Wait();
+        if (simulator.WifiState is { } wifi) Console.WriteLine("Wi-Fi module state: " + wifi);
         return 0;
     }
 }

@@ -43,7 +43,7 @@ public sealed class SimulatorOptions
     public TextWriter? Output { get; set; } = Console.Out;
 
     public const string Usage = """
-        RoomControllerSimulator [options]   (runs until Ctrl+C)
+        RoomControllerSimulator [options]   (runs until Ctrl+C, then prints the Wi-Fi module state)
           --port N                 link COM<N> (default 7)
           --dir PATH               folder for the COM<N> link (default: current directory)
           --id GAMMA_ID_STR|TRC_ID_STR
