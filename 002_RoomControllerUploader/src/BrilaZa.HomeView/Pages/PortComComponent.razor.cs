@@ -160,6 +160,7 @@ namespace RoomControllerUploader.Pages
                 if (forceRefresh)
                 {
                     await StateHasChangedAsync();
+                    await Task.Yield();
                 }
 
                 foreach (var item in groupedBy.Select(x => new GroupedDevice(GetDeviceInfoByKey(x.ToList()), x)))
