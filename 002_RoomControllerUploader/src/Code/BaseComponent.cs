@@ -5,6 +5,7 @@ using Redbus.Interfaces;
 using TelroFen.Lib.Configuration;
 using TelroFen.Lib.Devices;
 using TelroFen.Lib.Enums;
+using TelroFen.Lib.Events;
 using TelroFen.Lib.Extensions;
 using TelroFen.Lib.Utils;
 
@@ -35,6 +36,7 @@ public abstract class BaseComponent : ComponentBase, IDisposable
     protected override void OnInitialized()
     {
         (Application.Current as App)?.RegisterComponent(this);
+        SubscriptionTokens.Add(GlobalEventBus.Subscribe<RefreshEvent>(_ => InvokeAsync(StateHasChanged)));
         base.OnInitialized();
     }
 
