@@ -44,8 +44,6 @@ public partial class DriverCheck : ContentPage
         InitializeComponent();
 
         Dispatcher.Dispatch(CheckDriver);
-
-        SkipDriverCheckPreference = false;
     }
 
     public void OnInstallAction(object sender, EventArgs e)
