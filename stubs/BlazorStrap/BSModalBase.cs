@@ -1,5 +1,5 @@
 // Stand-in for BlazorStrap (not served here): the modal's state and parameters. BSModal (BlazorStrap.V5) renders it;
-// the modal is in the DOM only while shown. ShowAsync/HideAsync re-render and complete once the change is rendered.
+// the modal stays in the DOM, hidden until shown. ShowAsync/HideAsync re-render and complete once the change is rendered.
 using BlazorStrap.Shared.Components;
 using Microsoft.AspNetCore.Components;
 
