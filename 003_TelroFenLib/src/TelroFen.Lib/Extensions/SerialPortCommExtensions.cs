@@ -80,6 +80,11 @@ public static class SerialPortCommExtensions
             if (resulDownloadLog.IsSuccess)
                 downloadLogEnabled = resulDownloadLog.Value.ToVLB_MessageReadResponse().StatusEnum == default;
 
+            int? dbRev = null;
+            Result<VLB_Message, TelroFenException> resultDbRev = await getInfoResponse(commPort, VLB_DB_ID.VLB_DB_ID_IV_DB_REV);
+            if (resultDbRev.IsSuccess && resultDbRev.Value.ToVLB_MessageReadResponse().StatusEnum == default)
+                dbRev = resultDbRev.Value.ToVLB_MessageReadResponse().Payload.GetInt16From2BytesArray();
+
             Result<VLB_Message, TelroFenException> resultModelRequest = await sendMsgResponse(commPort, GetModelRequest(SerialPortComm.COM_PORT_ADDRESS));
             if (!resultModelRequest.IsSuccess)
             {
@@ -108,7 +113,8 @@ public static class SerialPortCommExtensions
                 Platform = platform.ToString(),
                 AutobootloaderVersion = autobootloaderVersion,
                 WifiStatus = isWifiConnected ? WifiStatus.PresentNotAuthenticated : WifiStatus.NotPresent,
-                DownloadLogEnabled = downloadLogEnabled
+                DownloadLogEnabled = downloadLogEnabled,
+                DbRev = dbRev
             };
         }
         catch (Exception e) 
