@@ -31,7 +31,7 @@ public partial class LATSComponent : BaseComponent
 
     private string _refMtc { get; set; } = Mtc.Empty.ToJson();
 
-    private MtcLoader _mtcLoader = new MtcLoader("<MTC_SECRET_KEY>");
+    private MtcLoader _mtcLoader = new MtcLoader("MTC_LOADER_KEY_PLACEHOLDER");
 
     [Parameter]
     public EventCallback<Mtc> OnMtcLoad { get; set; }
