@@ -389,7 +389,7 @@ public class ProgramDeviceRowComponent : BaseComponent
         if (latsResult.IsFailure)
         {
             Model.IsLastRunSuccess = false;
-            Model.ActionInfoDetailsKey = "IDS_CANT_RESTORE_LATS_VLB_DB_ID_FAILED";
+            Model.ActionInfoDetailsKey = "LATS_VLB_DB_ID_FAILED";
             latsResult.Error.ForEach(x => Model.FailedPointIds.Add((ushort)x.Key, x.Value.ToString()));
             TelroFenExceptions.LatsVlbDbIdFailed(latsResult.Error.Select(x => x.Key).ToList(), Model.DeviceContext.Port);
         }
