@@ -518,6 +518,7 @@ public class LATSProgrammerComponent : BaseComponent
         _deviceIdsProgrammingStatus = new();
 
         await OnDeviceProgramCompleted.InvokeAsync();
+        await StateHasChangedAsync();
     }
 
     private void SelectDevice(bool value, ProgramDeviceRowComponent.DeviceSelectorRow deviceSelectorRow)
