@@ -31,7 +31,7 @@ public static class ImageExtension
         
         Rectangle destRect = new (0, 0, width, height);
         Bitmap destImage = new (width, height);
-        destImage.SetResolution(image.HorizontalResolution, image.VerticalResolution);
+        if (image.HorizontalResolution > 0) destImage.SetResolution(image.HorizontalResolution, image.VerticalResolution); // libgdiplus reports 0 dpi
 
         using (Graphics graphics = Graphics.FromImage(destImage))
         {
@@ -61,7 +61,7 @@ public static class ImageExtension
         Rectangle destRect = new(System.Math.Max(0, xOffsetHalf),
             System.Math.Max(0, yOffsetHalf), image.Width, image.Height);
         Bitmap destImage = new(width, height);
-        destImage.SetResolution(image.HorizontalResolution, image.VerticalResolution);
+        if (image.HorizontalResolution > 0) destImage.SetResolution(image.HorizontalResolution, image.VerticalResolution); // libgdiplus reports 0 dpi
 
         using (Graphics graphics = Graphics.FromImage(destImage))
         {
