@@ -36,14 +36,14 @@ public abstract class BaseComponent : ComponentBase, IDisposable
     protected override void OnInitialized()
     {
         (Application.Current as App)?.RegisterComponent(this);
-        SubscriptionTokens.Add(GlobalEventBus.Subscribe<RefreshEvent>(_ => InvokeAsync(StateHasChanged)));
+        SubscriptionTokens.Add(GlobalEventBus.Subscribe<RefreshEvent>(_ => StateHasChangedAsync()));
         base.OnInitialized();
     }
 
     protected Task StateHasChangedAsync() => InvokeAsync(StateHasChanged);
 
     protected void DisplayToast(string resourceKey, BSColor color)
-        => BlazorStrap.Toaster.Add(null, Localizer.GetString(resourceKey ?? string.Empty), o => o.Color = color);
+        => BlazorStrap.Toaster.Add(null, Localizer.GetString(resourceKey), o => o.Color = color);
 
     protected Task JsFocusControl(string elementId) => JsRuntime.InvokeVoidAsync("TelroFen.FocusControl", elementId).AsTask();
 
