@@ -1,9 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
-using TelroFen.Lib.Communication.Protocols.VLB;
-using TelroFen.Lib.Communication.Protocols.VLB.Interfaces;
-using TelroFen.Lib.Communication.SerialPort.Comm;
-using TelroFen.Lib.Communication.SerialPort.Monitor;
-using TelroFen.Lib.Devices;
 using TelroFen.Lib.Enums;
 
 namespace TelroFen.Tests;
@@ -26,21 +20,12 @@ public class DeviceDetectionTests
     }
 
     [Fact]
-    public async Task UsbLockedThermostatIsNotUsable()
+    public async Task UsbLockedThermostatIsListedAsUsbDisabled()
     {
-        var services = ProgramFixture.Services;
-        var monitor = services.GetRequiredService<SerialPortMonitor>();
-        monitor.PauseMonitor();
         using var simulator = ProgramFixture.StartSimulator(42, o => o.UsbLocked = true);
 
-        var logger = services.GetRequiredService<Serilog.ILogger>();
-        var who = new VLB_Who(new Redbus.EventBus(), logger);
-        using var port = new SerialPortComm(42, logger, ProgramFixture.Manager.WifiHelper, services.GetRequiredService<IVLB_Protocol>(), who);
+        var device = await ProgramFixture.WaitForDevice(42);
 
-        var result = await port.DetectWhoIsTalkingAndGetThermostatInfo();
-
-        Assert.True(result.IsFailure);
-        Assert.Equal(CommandProcessor.CMD_PROCESSOR_APP_USB_LOCKED, who.CurrentCommandProcessor);
-        monitor.ResumeMonitor();
+        Assert.Equal(PortStatus.UsbDisabled, device.ThermostatStatus);
     }
 }

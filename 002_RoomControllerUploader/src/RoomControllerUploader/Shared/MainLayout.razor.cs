@@ -293,7 +293,7 @@ public class MainLayout : LayoutComponentBase
     public void HandleDevicesChanged(DevicesChanged evt)
     {
         if (!Preferences.Default.Get("show_uploader_configurator", false) &&
-            evt.AllDevices.Any(context => Configuration.CONFIGURATOR_ALLOWED_PLATFORM.Contains(context.Thermostat.Platform.ToInt())))
+            evt.AllDevices.Any(context => Configuration.CONFIGURATOR_ALLOWED_PLATFORM.Contains(context.Thermostat.Platform.TryToInt(0))))
         {
             Preferences.Default.Set("show_uploader_configurator", true);
             GlobalEventBus.PublishAsync(new ConfigurationUploaderPreferenceChanged());

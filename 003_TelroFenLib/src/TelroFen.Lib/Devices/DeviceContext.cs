@@ -52,7 +52,7 @@ public class DeviceContext : IDisposable
     {
         var context = new DeviceContext(manager, id, logger, protocol);
         var result = await context.Reinit();
-        if (result.IsFailure)
+        if (result.IsFailure && context.ThermostatStatus != PortStatus.UsbDisabled)
         {
             logger.Error($"[{id}] device not usable: {result.Error.Message}");
             context.Dispose();
