@@ -329,13 +329,13 @@ public partial class UpgradeComponent : BaseComponent
 
 				var fm8Update = Configuration.Upgrade.Update;
 
-				_updates = Manager.Loader.Ini.GetUpdatesForPlatformAndModel(platform, model).ToDictionary(x => x, x => x.Label.Equals(fm8Update));
+				_updates = Manager.Loader.Ini.GetUpdatesForPlatformAndModel(platform, model).ToDictionary(x => x, x => x.ProductVersion.Equals(fm8Update));
 
 				if (_updates.Count() > 0)
 				{
 					_controlsDisabled = false;
 
-					await OnDropdownUpdatesAction(_updates.First().Key.Label);
+					await OnDropdownUpdatesAction((_updates.FirstOrDefault(u => u.Value).Key ?? _updates.First().Key).Label);
 				}
 				else
 				{
