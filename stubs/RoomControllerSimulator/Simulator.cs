@@ -15,7 +15,7 @@ public sealed record ReceivedFile(int Port, char MenuKey, string Name, int Size,
 public sealed partial class Simulator : IDisposable
 {
     // VLB_ErrorCode values the device answers with.
-    const byte Ok = 0, BadSize = 2, BadDbId = 3, BadCommand = 4, WrongSize = 5, BadProperty = 9, Failed = 10, Restricted = 11;
+    const byte Ok = 0, BadSize = 2, BadDbId = 3, BadCommand = 4, WrongSize = 5, SaveError = 6, BadProperty = 9, Failed = 10, Restricted = 11;
     const ushort PlatformId = 0x207A, ModelId = 0x2012, FirmwareId = 0xB012, LoggerId = 0x1327, DbRevId = 0xD000;
     static readonly ushort[] TextPoints = [0xB000, 0xB20A, FirmwareId];
     static readonly string[] HostTokens = ["A2000", "A2001", "A2002", "A2004"]; // the host strips these from its input
@@ -179,6 +179,11 @@ public sealed partial class Simulator : IDisposable
                 : f.Payload.Length == 0 ? BadSize
                 : !text && f.Payload.Length != 2 ? WrongSize
                 : Ok;
+            if (status == Ok && Options.BusyWrites > 0)
+            {
+                Options.BusyWrites--;
+                status = SaveError;
+            }
             if (status == Ok)
             {
                 _ram[f.DbId] = f.Payload;

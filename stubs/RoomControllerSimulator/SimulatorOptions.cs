@@ -33,6 +33,8 @@ public sealed class SimulatorOptions
     public Dictionary<ushort, byte[]> Points { get; } = [];
     /// <summary>Unknown DB ids answer VLB_ERROR_INVALID_DB_ID instead of the value 0.</summary>
     public bool StrictDb { get; set; }
+    /// <summary>The next N point writes answer VLB_ERROR_SAVE_ERROR, as a unit busy saving does.</summary>
+    public int BusyWrites { get; set; }
     /// <summary>Folder for received files; default &lt;Dir&gt;/received/COM&lt;n&gt;.</summary>
     public string? ReceivedDir { get; set; }
     /// <summary>How long the port is gone during a reboot (USB re-enumeration).</summary>
@@ -58,6 +60,7 @@ public sealed class SimulatorOptions
           --usb-locked             the application refuses USB access
           --point ID=VALUE         DB seed, repeatable: 0x2000=22, 8192=-5, 0xB20A="text"
           --strict-db              unknown DB ids are errors instead of 0
+          --busy-writes N          the next N point writes answer SAVE_ERROR (unit busy)
           --received-dir PATH      where received files are kept (default <dir>/received/COM<N>)
           --reboot-gap-ms N        time the port is gone on reboot (default 1000)
           --package-delay-ms N     package validation time (default 3000)
@@ -99,6 +102,7 @@ public sealed class SimulatorOptions
                 case "--usb-locked": o.UsbLocked = true; break;
                 case "--point": o.AddPoint(Value()); break;
                 case "--strict-db": o.StrictDb = true; break;
+                case "--busy-writes": o.BusyWrites = Int(); break;
                 case "--received-dir": o.ReceivedDir = Value(); break;
                 case "--reboot-gap-ms": o.RebootGapMs = Int(); break;
                 case "--package-delay-ms": o.PackageValidationMs = Int(); break;

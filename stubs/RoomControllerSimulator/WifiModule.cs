@@ -15,6 +15,8 @@ sealed class WifiModule
 {
     sealed record User(string Salt, string Hash, string Role);
 
+    // The module writes its JSON as plain UTF-8: an accented SSID or name is not \u-escaped.
+    static readonly System.Text.Json.JsonSerializerOptions Utf8Json = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     readonly object _lock = new();
     readonly Dictionary<string, User> _users = [];
     readonly string _mac, _version = "2.4.1", _lease;
@@ -68,7 +70,7 @@ sealed class WifiModule
             Code = new CoapMessageCode((byte)answer.Class, (byte)answer.Detail),
             Id = request.Id,
             Token = request.Token,
-            Payload = Encoding.ASCII.GetBytes(answer.Payload),
+            Payload = Encoding.UTF8.GetBytes(answer.Payload),
         };
     }
 
@@ -83,7 +85,7 @@ sealed class WifiModule
             case ("ping" or "salt" or "user", _): return (4, 5, "");
             case ("info" or "wifi" or "network" or "bacnet" or "time", "GET" or "POST"):
                 if (!Authorized(j, out _)) return (4, 1, "");
-                return method == "GET" ? (2, 5, Get(path).ToJsonString()) : Post(path, j) ? (2, 4, "") : (4, 0, "");
+                return method == "GET" ? (2, 5, Get(path).ToJsonString(Utf8Json)) : Post(path, j) ? (2, 4, "") : (4, 0, "");
             case ("info" or "wifi" or "network" or "bacnet" or "time", _): return (4, 5, "");
             default: return (4, 4, "");
         }

@@ -101,5 +101,18 @@ public class ConfiguratorJobTests
         Assert.Equal("225", (await loader.GetUploaderContractFromIduModel(again, "IDU-B")).Value.Device.DbPoints[0].Value);
         Assert.Equal(["Y", "N"], again.LATS.Devices.Select(d => d.Programmed));
         Assert.True((await loader.GetUploaderContractFromIduModel(again, "IDU-X")).IsFailure);
+
+        // An unreadable .fmb in the MTC is reported as a failure.
+        File.WriteAllText(Path.Combine(dir, "bad.fmb"), "not a backup");
+        var bad = new Mtc { LATS = again.LATS, IDUModelToCRCMapping = new() { ["IDU-A"] = Path.Combine(dir, "bad.fmb"), ["IDU-B"] = Path.Combine(dir, "c.fmb") } };
+        bad.LATS.FilePath = Path.Combine(dir, "lats.json");
+        Assert.True(loader.Save(bad, Path.Combine(dir, "bad.mtc")).IsSuccess);
+        Assert.True((await loader.GetUploaderContractFromIduModel(bad, "IDU-A")).IsFailure);
+
+        // A save that fails leaves the MTC on the file it was loaded from.
+        File.Delete(Path.Combine(dir, "lats.json"));
+        var unsaved = new Mtc { LATS = bad.LATS, IDUModelToCRCMapping = bad.IDUModelToCRCMapping };
+        Assert.True(loader.Save(unsaved, Path.Combine(dir, "other.mtc")).IsFailure);
+        Assert.True(string.IsNullOrEmpty(unsaved.LoadedMTCMapPath));
     }
 }

@@ -17,6 +17,7 @@ public class DownloadLogsJobTests
         var device = await ProgramFixture.WaitForDevice(73);
         var configuration = ProgramFixture.Services.GetRequiredService<UploaderConfiguration>();
         configuration.DownloadLog.LastDirectory = folder;
+        File.WriteAllText(Path.Combine(folder, "COM73-2026-01-01T10-00-00.log"), new string('x', 50000)); // a longer earlier download is replaced
         var monitor = ProgramFixture.Services.GetRequiredService<SerialPortMonitor>();
         monitor.PauseMonitor();
         try

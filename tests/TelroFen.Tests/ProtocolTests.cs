@@ -32,6 +32,13 @@ public class ProtocolTests
         corrupted[^2] = corrupted[^2] == (byte)'0' ? (byte)'1' : (byte)'0';
         Assert.Null(protocol.ExtractMessage(ref corrupted));
         Assert.Equal(VLB_ErrorCode.VLB_ERROR_INVALID_CHECKSUM, Assert.Single(errors).Code);
+
+        // A checksum whose last character is not hex is refused and skipped, like any unparsable frame.
+        var unparsable = frame.ToArray();
+        unparsable[^2] = (byte)'G';
+        Assert.Null(protocol.ExtractMessage(ref unparsable));
+        Assert.Empty(unparsable);
+        Assert.Equal(VLB_ErrorCode.VLB_ERROR_CMD_UNPARSABLE, errors[^1].Code);
     }
 
     [Fact]
@@ -63,6 +70,7 @@ public class ProtocolTests
         Assert.True(update.PackageDowngradeCheck);
         Assert.Equal((24, 320, 240), (update.ScreenImageDetails.Depth, update.ScreenImageDetails.Width, update.ScreenImageDetails.Height));
         Assert.Empty(loader.Ini.GetUpdatesForPlatformAndModel(12, 4));
+        Assert.True(loader.Ini.GetVersionList("Sigma").IsFailure);
 
         var missing = await FM8Loader.Create(Fm8("uploader.ini", "[Gamma]\nV1=Gamma 2.1.0\n"), "secret");
         Assert.True(missing.IsFailure);

@@ -1,4 +1,5 @@
 using Bunit;
+using CSharpFunctionalExtensions;
 using Microsoft.Extensions.DependencyInjection;
 using Redbus.Interfaces;
 using RoomControllerUploader.Shared;
@@ -48,6 +49,13 @@ public class SaveRestoreJobTests
             Assert.Equal([0, 215], target.ReadPoint(0x2000));
             Assert.Equal([0, 2], target.ReadPoint(0x2100));
             Assert.Equal(["0x2102", "0x2102"], failed); // a BOOLEAN point is not written: reported, then retried once
+
+            // A write the unit refuses once is made on the retry pass: the restore ends as a success.
+            configuration.BackupRestore.Categories = ["G1"];
+            target.Options.BusyWrites = 1;
+            Result? end = null;
+            await (await ProgramFixture.WaitForDevice(71)).PushThermostatContract(configuration, protocol, backup, end: (_, result) => { end = result; return Task.CompletedTask; });
+            Assert.True(end!.Value.IsSuccess);
         }
         finally
         {

@@ -63,6 +63,11 @@ public class StandbyImageLuaTests
         Assert.Equal([0, 0, 0], Bgr(1, 0));
         Assert.Equal([0, 0, 255], Bgr(3, 0));
         Assert.Equal([255, 0, 0], Bgr(4, 3));
+
+        // 5 pixels of 3 bytes: each row is padded to 16 bytes, so every row starts on a four-byte boundary.
+        var (odd, _) = await Build("BMP24(5x4)", bitmap, lua);
+        Assert.Equal(54 + 16 * 4, odd.Length);
+        Assert.All([1, 2, 3], row => Assert.Equal(odd[54..70], odd[(54 + 16 * row)..(70 + 16 * row)]));
     }
 
     [Fact]

@@ -21,10 +21,10 @@ public class UpgradeJobTests
     internal static async Task<UploaderConfiguration> LoadBundle(string standbyScreen = "BMP16(240x320)")
     {
         var ini = "[Product_Lists]\nP1=Gamma\n[Gamma]\nV1=Gamma_2_1_0\n[Gamma_2_1_0]\nLabel=Gamma 2.1.0\nPlatform_Model_1=3,45\n" +
-                  $"Firmware=app_2.1.0.bin\nPackage=pkg_2.1.0.bin\nVCM=zb_2.0.0.ebl\nPackageDowngradeCheck=false\nStandbyScreen={standbyScreen}\n";
+                  $"Firmware=fw/app_2.1.0.bin\nPackage=pkg_2.1.0.bin\nVCM=zb_2.0.0.ebl\nPackageDowngradeCheck=false\nStandbyScreen={standbyScreen}\n";
         var stream = new MemoryStream();
         using (var zip = new ZipOutputStream(stream) { IsStreamOwner = false, Password = Fm8Key })
-            foreach (var (name, data) in new[] { ("uploader.ini", System.Text.Encoding.ASCII.GetBytes(ini)), ("app_2.1.0.bin", Firmware), ("pkg_2.1.0.bin", Package), ("zb_2.0.0.ebl", Vcm) })
+            foreach (var (name, data) in new[] { ("uploader.ini", System.Text.Encoding.ASCII.GetBytes(ini)), ("fw/app_2.1.0.bin", Firmware), ("pkg_2.1.0.bin", Package), ("zb_2.0.0.ebl", Vcm) })
             {
                 zip.PutNextEntry(new ZipEntry(name) { AESKeySize = 0 });
                 zip.Write(data);

@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using TelroFen.Lib.Configuration;
 using TelroFen.Lib.Devices;
+using TelroFen.Lib.Extensions;
 
 namespace TelroFen.Tests;
 
@@ -15,7 +16,7 @@ public class WifiJobTests
         Assert.Equal(WifiStatus.PresentNotAuthenticated, device.Thermostat.WifiStatus);
 
         var wifi = ProgramFixture.Services.GetRequiredService<UploaderConfiguration>().Wifi;
-        (wifi.Network.SSID, wifi.Network.Password, wifi.Network.HiddenNetwork) = ("PlantFloor", "wifi-pass-1", false);
+        (wifi.Network.SSID, wifi.Network.Password, wifi.Network.HiddenNetwork) = ("Atelier Été", "wifi-pass-1", false);
         (wifi.IPConfiguration.Type, wifi.IPConfiguration.IPAddress, wifi.IPConfiguration.Netmask, wifi.IPConfiguration.Gateway) =
             (WifiIPConfigurationType.Static, "10.0.0.30", "255.255.255.0", "10.0.0.1");
         (wifi.BACNetIp.Enabled, wifi.BACNetIp.Port, wifi.BACNetIp.InstanceNumber) = (true, 47808, 5001);
@@ -30,10 +31,21 @@ public class WifiJobTests
 
         var held = JsonNode.Parse(simulator.WifiState!)!;
         Assert.Equal(device.Wifi.UserAuthentication.PasswordHash, (string?)held["users"]!["admin"]!["hash"]);
-        Assert.Equal(("PlantFloor", wifi.Network.PasswordPsk), ((string?)held["wifi"]!["id"], (string?)held["psk"]));
+        Assert.Equal(("Atelier Été", wifi.Network.PasswordPsk), ((string?)held["wifi"]!["id"], (string?)held["psk"]));
         Assert.Equal(("static", "10.0.0.30", "10.0.0.1"), ((string?)held["network"]!["nm"], (string?)held["network"]!["ip"], (string?)held["network"]!["gw"]));
         Assert.Equal((1, 47808, 5001), ((int)held["bacnet"]!["ben"]!, (int)held["bacnet"]!["bpt"]!, (int)held["bacnet"]!["bin"]!));
         Assert.Equal((1, "ntp.example.org"), ((int)held["time"]!["ntp"]!, (string?)held["time"]!["ntpu"]));
+
+        // Read back, the module's UTF-8 reply keeps the accented SSID.
+        Assert.True((await flow.ExtractWifiConfig(device.Wifi, wifi)).IsSuccess);
+        Assert.Equal("Atelier Été", device.Wifi.Module.NetworkSSID);
+
+        // A Wi-Fi backup without a BACnet port restores the rest.
+        var backup = JsonNode.Parse(wifi.ToJson())!;
+        backup["BACNetIp"]!.AsObject().Remove("Port");
+        wifi.Network.SSID = "Other";
+        Assert.True((await wifi.Override(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(backup.ToJsonString())))).IsSuccess);
+        Assert.Equal("Atelier Été", wifi.Network.SSID);
     }
 
     [Fact]

@@ -31,7 +31,7 @@ public static class DeviceContextExtensions
         var platform = context.Thermostat.Platform.ToInt();
         int model = context.Thermostat.Model.GetValueOrDefault();
 
-        IEnumerable<UploaderContractDbPoint> dbPoints = configuration.BackupRestore.Categories.SelectMany(category => context.UploaderContract.Device.DbPoints.Where(dbPoint => dbPoint.CategoryGroups.Contains(category) && dbPoint.Platforms.Contains(platform) && dbPoint.ModelNumbers.Contains(model)));
+        IEnumerable<UploaderContractDbPoint> dbPoints = configuration.BackupRestore.Categories.SelectMany(category => context.UploaderContract.Device.DbPoints.Where(dbPoint => dbPoint.CategoryGroups.Contains(category) && dbPoint.Platforms.Contains(platform) && dbPoint.ModelNumbers.Contains(model))).Distinct();
 
         UploaderContractSaveRestore dataBaseByDbPointsId = new()
         {
@@ -193,12 +193,13 @@ public static class DeviceContextExtensions
             };
 
         string platform = context.Thermostat.Platform;
-        int modelNumber = context.Thermostat.Model.Value;
+        int modelNumber = context.Thermostat.Model.GetValueOrDefault();
 
-        IEnumerable<UploaderContractSaveRestoreDbPoint> dbPoints = configuration.BackupRestore.Categories.SelectMany(category => contract.Device.DbPoints.Where(dbPoint => dbPoint.CategoryGroups.Contains(category) && dbPoint.Platforms.Contains(platform) && dbPoint.ModelNumbers.Contains(modelNumber.ToString())));
+        IEnumerable<UploaderContractSaveRestoreDbPoint> dbPoints = configuration.BackupRestore.Categories.SelectMany(category => contract.Device.DbPoints.Where(dbPoint => dbPoint.CategoryGroups.Contains(category) && dbPoint.Platforms.Contains(platform) && dbPoint.ModelNumbers.Contains(modelNumber.ToString()))).Distinct();
         IEnumerable<UploaderContractSaveRestoreDbPoint> errorPoints = await funcRestore(dbPoints);
         if (errorPoints.Any())
         {
+            errorOccured = false;
             await funcRestore(errorPoints);
         }
         _ = (end?.Invoke(context, Result.SuccessIf(!errorOccured, vlbErrorCode?.ToString() ?? "Error")));

@@ -35,6 +35,6 @@ public static class EnumExtensions
     public static string Description<T>(this T enumValue)
         where T : struct, Enum, IConvertible
     {
-        return enumValue.GetEnumAttribute<DescriptionAttribute, T>().Description;
+        return enumValue.GetEnumAttribute<DescriptionAttribute, T>()?.Description;
     }
 }

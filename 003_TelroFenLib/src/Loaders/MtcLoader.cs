@@ -47,7 +47,10 @@ public class MtcLoader
         {
             result = PrivateSave(mtc, pathToSave);
         }
-        mtc.LoadedMTCMapPath = pathToSave;
+        if (result.IsSuccess)
+        {
+            mtc.LoadedMTCMapPath = pathToSave;
+        }
         return result;
     }
 
@@ -170,7 +173,7 @@ public class MtcLoader
         }
 
         using var crcFileStream = crcFileZip.OpenReader();
-        return (await UploaderContractSaveRestore.Create(crcFileStream)).Value;
+        return await UploaderContractSaveRestore.Create(crcFileStream);
     }
 
     private static MtcDto GetRelativeMappedMtc(Mtc crcMap)

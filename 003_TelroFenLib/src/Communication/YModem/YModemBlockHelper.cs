@@ -93,7 +93,7 @@ public static class YModemBlockHelper
         if (data[0] != 0x00)
             return TelroFenExceptions.Generic("Invalid batch ending file start block empty filename awaited");
 
-        if (data[1] != 0x00 && data[2] != 0x00)
+        if (data[1] != 0x00 || data[2] != 0x00)
             return TelroFenExceptions.Generic("Invalid batch ending file start block empty file size awaited");
 
         return ResultEmpty.Empty;

@@ -131,7 +131,7 @@ public class FM8Loader
 
         var fileIndex = _zipFile.FindEntry(file, true);
         var fileEntry = _zipFile[fileIndex];
-        if (File.Exists(fileEntry.Name))
+        if (File.Exists(Path.Combine(TemporaryFolderPath, file)))
         {
             return;
         }
@@ -146,6 +146,7 @@ public class FM8Loader
         using var stream = _zipFile.GetInputStream(fileEntry);
 
         var bytes = await stream.ReadToEnd();
+        Directory.CreateDirectory(Path.GetDirectoryName(extractedFilePath)!);
         await File.WriteAllBytesAsync(extractedFilePath, bytes);
     }
 

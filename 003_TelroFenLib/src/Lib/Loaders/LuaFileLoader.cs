@@ -19,7 +19,7 @@ public class LuaFileLoader
         var bytes = new byte[stream.Length];
 
         // ReSharper disable once MustUseReturnValue
-        await stream.ReadAsync(bytes);
+        await stream.ReadExactlyAsync(bytes);
 
         stream.Close();
         await stream.DisposeAsync();

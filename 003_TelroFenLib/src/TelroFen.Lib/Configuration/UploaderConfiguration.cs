@@ -619,7 +619,7 @@ namespace TelroFen.Lib.Configuration
                     if (node != null)
                     {
                         Enabled = node["Enabled"].GetValue<bool>();
-                        Port = node["Port"].GetValue<int?>();
+                        Port = node["Port"]?.GetValue<int?>();
                         InstanceNumber = node["InstanceNumber"]?.GetValue<int?>();
                         FDREnabled = node["FDREnabled"].GetValue<bool>();
                         BBMDIpAddress = node["BBMDIpAddress"].GetValue<string>();

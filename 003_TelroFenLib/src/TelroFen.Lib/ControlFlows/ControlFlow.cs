@@ -615,6 +615,7 @@ namespace TelroFen.Lib.ControlFlows
                 var resultSendMenuCommand = await SendMenuCommand(AUTO_BOOTLOADER_COMMANDS.DETECT_ZIGBEE).ConfigureAwait(false);
                 if (resultSendMenuCommand.IsFailure)
                 {
+                    cancelToken.Cancel();
                     await readerTask;
                     return resultSendMenuCommand.Error;
                 }

@@ -56,11 +56,11 @@ public class DeviceManager : IDisposable
 
     public WifiHelper WifiHelper { get; }
 
-    public async void Clear()
+    public void Clear()
     {
         try
         {
-            await _portLock.WaitAsync();
+            _portLock.Wait();
             _subscribed.ForEach(t => _globalEventBus.Unsubscribe(t));
             _subscribed.Clear();
 
@@ -127,12 +127,13 @@ public class DeviceManager : IDisposable
                 {
                     var deviceId = _deviceContexts.Where(c => c.Value.Port == dup).Last().Key;
                     _logger.Error($"[Sanity Check] Duplicate ports detected: Port {dup} device id: {deviceId}");
-                    _deviceContexts.Remove(deviceId, out _);
+                    _deviceContexts.Remove(deviceId, out var duplicate);
+                    duplicate?.Dispose();
                     added.Remove(deviceId);
                 });
 
             // 2) not detected/created devices
-            await Parallel.ForEachAsync(ports.Except(e.Ports).ToArray(), async (missing, token) =>
+            await Parallel.ForEachAsync(e.Ports.Except(ports).ToArray(), async (missing, token) =>
             {
                 _logger.Error($"[Sanity Check] Missing ports detected: {missing}");
                 var devicesAddedResult = await AddPort(missing);

@@ -3,6 +3,8 @@ using Redbus.Events;
 
 using Redbus.Interfaces;
 
+using Microsoft.Extensions.DependencyInjection;
+using TelroFen.Lib.AppGeneral;
 using TelroFen.Lib.Utils;
 
 using System;
@@ -14,9 +16,10 @@ public static class EventBusExtensions
 {
     public static SubscriptionToken SubscribeAsync<TEventBase>(this IEventBus bus, Func<TEventBase, Task> func)
         where TEventBase : EventBase
-        => bus.Subscribe<TEventBase>(async e =>
+        => bus.Subscribe<TEventBase>(e =>
         {
-            await func(e);
+            func(e).ContinueWith(t => StaticServiceProvider.Provider.GetRequiredService<Serilog.ILogger>().LogException(t.Exception!),
+                TaskContinuationOptions.OnlyOnFaulted);
         });
 
     public static SubscriptionToken Subscribe<TEventBase>(this IEventBus bus, Func<TEventBase, bool> filter, Action<TEventBase> action)

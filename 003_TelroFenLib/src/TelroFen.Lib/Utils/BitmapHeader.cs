@@ -37,7 +37,7 @@ namespace TelroFen.Lib.Utils
 
         public uint NbPaddingByte()
         {
-            return ((Height * Width * BitCount) / 8) % (uint)_padding_size;
+            return Height * (((uint)_padding_size - Width * BitCount / 8 % (uint)_padding_size) % (uint)_padding_size);
         }
 
         public byte[] ToArray()

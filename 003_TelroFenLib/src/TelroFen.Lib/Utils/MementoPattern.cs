@@ -25,7 +25,7 @@ namespace TelroFen.Lib.Utils
 
         public void Restore(out T target)
         {
-            target = Value;
+            target = Value.Clone();
         }
     }
 }

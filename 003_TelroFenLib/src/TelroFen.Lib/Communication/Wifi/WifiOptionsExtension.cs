@@ -45,6 +45,7 @@ public static class WifiOptionsExtension
                 break;
             }
             case "static":
+            case "manual":
             {
                 options.Type = WifiIPConfigurationType.Static;
                 break;

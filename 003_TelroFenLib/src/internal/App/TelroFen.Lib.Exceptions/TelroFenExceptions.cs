@@ -118,7 +118,7 @@ public static class TelroFenExceptions
     public static TelroFenException LuaFileFileNotFound(string luaFilename) => new(null, "Lua file not found {luaFilename}", luaFilename);
 
     [TelroFenExceptionDescriptor(ConsoleLog = true)]
-    public static TelroFenException LuaFileExceedLimit(int limit, long size) => new(null, "Lua file exceed {limit/1000}k: {size}", limit, size);
+    public static TelroFenException LuaFileExceedLimit(int limit, long size) => new(null, "Lua file exceed {limit}k: {size}", limit / 1000, size);
 
     #endregion
 

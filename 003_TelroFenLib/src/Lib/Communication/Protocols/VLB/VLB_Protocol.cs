@@ -58,7 +58,7 @@ public class VLB_Protocol(IEventBus globalEventBus) : IVLB_Protocol
         
         var input = System.Text.Encoding.ASCII.GetString(data, 
             START_DELIMITER_LENGTH, 
-            end - START_DELIMITER_LENGTH - END_DELIMITER_LENGTH); 
+            end - START_DELIMITER_LENGTH); 
         var isHex = Regex.Match(input,@"^[A-F0-9]+$", RegexOptions.IgnoreCase).Success;
         if (!isHex)
         {

@@ -151,7 +151,7 @@ public class WifiHelper
         if (result.IsFailure)
             return result.Error;
         
-        var text = System.Text.Encoding.ASCII.GetString(result.Value);
+        var text = System.Text.Encoding.UTF8.GetString(result.Value);
 
         if (string.IsNullOrWhiteSpace(text))
             return new TelroFenException(null, "No JSON");

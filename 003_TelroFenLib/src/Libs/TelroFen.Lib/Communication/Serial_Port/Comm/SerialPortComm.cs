@@ -67,8 +67,8 @@ public class SerialPortComm : IDisposable
 	{
 		try
 		{
-			using (await _portWriteLock.WaitAsyncAndScope().ConfigureAwait(false))
 			using (await _portReadLock.WaitAsyncAndScope().ConfigureAwait(false))
+			using (await _portWriteLock.WaitAsyncAndScope().ConfigureAwait(false))
 			{
 				{
 					try
@@ -442,7 +442,7 @@ public class SerialPortComm : IDisposable
 
 		Who.CurrentCommandProcessor = Lib.Enums.CommandProcessor.CMD_PROCESSOR_UNKNOWN;
 		return (TelroFenException)TelroFenExceptions
-			.ComPortNotUsable(Lib.Enums.CommandProcessor.CMD_PROCESSOR_APP_USB_LOCKED);
+			.ComPortNotUsable(Lib.Enums.CommandProcessor.CMD_PROCESSOR_UNKNOWN);
 	}
 
 	public async Task<Result<ASCII_Code, TelroFenException>>

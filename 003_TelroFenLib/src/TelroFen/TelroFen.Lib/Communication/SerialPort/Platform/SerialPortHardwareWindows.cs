@@ -15,7 +15,7 @@ namespace TelroFen.Lib.Communication.SerialPort.Platform;
 
 public class SerialPortHardwareWindows : ISerialPortHardwarePlatform
 {
-    private const int GENERIC_READ = 0x8000000;
+    private const uint GENERIC_READ = 0x80000000;
     private const int GENERIC_WRITE = unchecked(0x40000000);
     private const int OPEN_EXISTING = 3;
 
@@ -70,7 +70,7 @@ public class SerialPortHardwareWindows : ISerialPortHardwarePlatform
 
         using var handle = CreateFile(port.ToFilenamePort(), GENERIC_READ | GENERIC_WRITE, 0, IntPtr.Zero,
             OPEN_EXISTING, 0, IntPtr.Zero);
-        var error = handle.IsInvalid ? GetLastError() : 0;
+        var error = handle.IsInvalid ? (uint)Marshal.GetLastWin32Error() : 0;
         if (port < 10)
         {
             var result = "OK";
@@ -92,8 +92,8 @@ public class SerialPortHardwareWindows : ISerialPortHardwarePlatform
 
     private static bool IsUsbPortValid(int port)
     {
-        var search = new ManagementObjectSearcher($"SELECT * FROM Win32_SerialPort WHERE DeviceID=\"COM{port}\"");
-        var portDevices = search.Get();
+        using var search = new ManagementObjectSearcher($"SELECT * FROM Win32_SerialPort WHERE DeviceID=\"COM{port}\"");
+        using var portDevices = search.Get();
 
         foreach (var portDevice in portDevices)
         {
@@ -112,8 +112,8 @@ public class SerialPortHardwareWindows : ISerialPortHardwarePlatform
     private IEnumerable<int> ListValidDevice()
     {
         var ports = new List<int>();
-        var search = new ManagementObjectSearcher("SELECT * FROM Win32_SerialPort");
-        var portDevices = search.Get();
+        using var search = new ManagementObjectSearcher("SELECT * FROM Win32_SerialPort");
+        using var portDevices = search.Get();
 
         foreach (var device in portDevices)
             try

@@ -300,7 +300,7 @@ namespace TelroFen.Lib.Communication.YModem
 
             try
             {
-                using var fileStream = File.OpenWrite(step.Filename);
+                using var fileStream = File.Create(step.Filename);
 
                 sendReadyTask = Task.Run(SendReadyDefenderTask);
 

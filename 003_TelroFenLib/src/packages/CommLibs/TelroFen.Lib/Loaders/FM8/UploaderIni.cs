@@ -69,6 +69,9 @@ public class UploaderIni
 
     public Result<IEnumerable<string>, TelroFenException> GetVersionList(string productName)
     {
+        if (_iniData[productName] == null)
+            return TelroFenExceptions.FM8IniFileContentNotValid(null);
+
         return Result.Success<IEnumerable<string>, TelroFenException>(_iniData[productName]
 	                .Select(x => x.Value));
     }
