@@ -1,10 +1,14 @@
+using Bunit;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Extensions.DependencyInjection;
+using Redbus.Interfaces;
 using RoomControllerSimulator;
+using RoomControllerUploader.Shared;
 using TelroFen.Lib.Communication.SerialPort.Monitor;
 using TelroFen.Lib.Configuration;
 using TelroFen.Lib.ControlFlows.Package;
 using TelroFen.Lib.Enums;
+using TelroFen.Lib.Events;
 using TelroFen.Lib.Loaders;
 
 namespace TelroFen.Tests;
@@ -96,5 +100,29 @@ public class UpgradeJobTests
              (PackageStepType.BootApplication, PackageStepState.Completed)],
             steps.Select(s => (s.Type, s.State)));
         Assert.Equal(["pkg_2.1.0.bin"], simulator.ReceivedFiles.Select(f => f.Name));
+    }
+
+    [Fact]
+    public async Task ADevicePackageLeftWithNoStepsCompletesOnce()
+    {
+        using var simulator = ProgramFixture.StartSimulator(64);
+        var device = await ProgramFixture.WaitForDevice(64);
+        using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        context.Services.AddFallbackServiceProvider(ProgramFixture.Services);
+        context.Render<UploadDeviceComponent>(p => p.Add(c => c.DeviceContext, device));
+        var bus = ProgramFixture.Services.GetRequiredService<IEventBus>();
+        var completed = 0;
+        var token = bus.Subscribe<ControlFlowStepCompleted>(e => { if (e.DeviceContext == device) Interlocked.Increment(ref completed); });
+        try
+        {
+            bus.Publish(ControlFlowCanStartUploadEvent.Create(new TelroFen.Lib.ControlFlows.Package.Package(), CancellationToken.None));
+            await Task.Delay(2000);
+            Assert.Equal(1, completed);
+        }
+        finally
+        {
+            bus.Unsubscribe(token);
+        }
     }
 }

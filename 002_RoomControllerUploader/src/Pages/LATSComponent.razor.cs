@@ -39,7 +39,7 @@ public partial class LATSComponent : BaseComponent
     [Parameter]
     public EventCallback<Mtc> OnMtcClear { get; set; }
 
-    private bool _isMtcDirty => _mtc.ToJson() == _refMtc;
+    private bool _isMtcDirty => _mtc.ToJson() != _refMtc;
 
     private bool _isMtcLoaded => !string.IsNullOrEmpty(_mtc.LoadedMTCMapPath);
 
@@ -124,7 +124,7 @@ public partial class LATSComponent : BaseComponent
 
         if (_mtc.IDUModelToCRCMapping.Any(m => m.Value.Length > 0))
         {
-            initFolder = _mtc.IDUModelToCRCMapping.First(m => m.Value.Length > 0).Value;
+            initFolder = Path.GetDirectoryName(_mtc.IDUModelToCRCMapping.First(m => m.Value.Length > 0).Value);
         }
 
         var picker = WinUI.FileDialogs.Open(

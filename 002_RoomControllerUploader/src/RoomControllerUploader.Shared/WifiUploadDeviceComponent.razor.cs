@@ -69,6 +69,7 @@ public class WifiUploadDeviceComponent: BaseComponent
         using var flow = Manager.CreateControlFlow(DeviceContext);
 
         _status = UploadStatus.Progress;
+        await StateHasChangedAsync();
 
         var result = await flow.SendWifiConfig(DeviceContext.Wifi, Configuration.Wifi);
         if (result.IsFailure)

@@ -134,6 +134,7 @@ namespace RoomControllerUploader.Pages
             SerialPortMonitor.PauseMonitor();
 
             _downloadLogsReady = true;
+            _cancellationToken = new CancellationTokenSource();
             _downloadLogsCanCancel = true;
 
             UpdateEnabled();
@@ -143,8 +144,6 @@ namespace RoomControllerUploader.Pages
             await StateHasChangedAsync();
 
             var package = await Manager.BuildDownloadLogsPackage(Configuration);
-
-            _cancellationToken = new CancellationTokenSource();
 
             GlobalEventBus.Publish(ControlFlowCanStartDownloadLog.Create(package, _cancellationToken.Token));
         }

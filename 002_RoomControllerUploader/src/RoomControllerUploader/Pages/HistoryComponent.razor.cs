@@ -66,7 +66,7 @@ public class HistoryComponent : BaseComponent
         {
             builder.OpenElement(101, "div");
             builder.AddAttribute(102, "data-id");
-            builder.AddAttribute(103, "title", $"{DateTime.Now:HH:mm:ss} - {Localizer.GetString(log.ResourceKey, (object[])log.Args).Value}");
+            builder.AddAttribute(103, "title", $"{log.Time:HH:mm:ss} - {Localizer.GetString(log.ResourceKey, (object[])log.Args).Value}");
             builder.AddAttribute(104, "class", "log");
             builder.AddAttribute(105, ScopeAttribute);
 

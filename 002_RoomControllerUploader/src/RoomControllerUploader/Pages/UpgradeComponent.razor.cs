@@ -478,9 +478,9 @@ public partial class UpgradeComponent : BaseComponent
 	{
 		_selectedModel = "";
 		_selectedPlatform = "";
-		if (_waitForPopupInput.CurrentCount > 0)
+		if (_waitForPopupInput.CurrentCount == 0)
 		{
-			_waitForPopupInput.Release();
+			_modelCancellationTokenSource?.Cancel();
 		}
 
 		if (string.IsNullOrEmpty(_selectedModel) || string.IsNullOrEmpty(_selectedPlatform))

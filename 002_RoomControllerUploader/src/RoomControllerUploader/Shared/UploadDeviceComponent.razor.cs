@@ -40,6 +40,7 @@ public partial class UploadDeviceComponent : BaseComponent
                 await _progress.SetPercent(0).ConfigureAwait(false);
                 await _progress.SetSuccess(true).ConfigureAwait(false);
                 GlobalEventBus.Publish(ControlFlowStepCompleted.Create(DeviceContext));
+                return;
             }
 
             using var flow = Manager.CreateControlFlow(DeviceContext, async ev =>

@@ -84,6 +84,7 @@ public class HistoryEvent(HistoryEvenSeverity severity, string resourceKey, para
     public HistoryEvenSeverity Severity { get; } = severity;
     public string ResourceKey { get; } = resourceKey;
     public object[] Args { get; } = args;
+    public DateTime Time { get; } = DateTime.Now;
 }
 
 public class LuaFileEvent(LuaOptionType type) : EventBase
