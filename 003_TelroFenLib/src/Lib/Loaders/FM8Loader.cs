@@ -131,16 +131,17 @@ public class FM8Loader
 
         var fileIndex = _zipFile.FindEntry(file, true);
         var fileEntry = _zipFile[fileIndex];
-        if (File.Exists(Path.Combine(TemporaryFolderPath, file)))
-        {
-            return;
-        }
 
         var extractedFilePath = Path.GetFullPath(Path.Combine(TemporaryFolderPath, file));
         var baseFolder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(TemporaryFolderPath)) + Path.DirectorySeparatorChar;
         if (!extractedFilePath.StartsWith(baseFolder, StringComparison.Ordinal))
         {
             throw new IOException($"Entry '{file}' resolves outside of the extraction folder.");
+        }
+
+        if (File.Exists(extractedFilePath))
+        {
+            return;
         }
 
         using var stream = _zipFile.GetInputStream(fileEntry);

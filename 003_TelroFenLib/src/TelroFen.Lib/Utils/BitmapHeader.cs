@@ -37,7 +37,15 @@ namespace TelroFen.Lib.Utils
 
         public uint NbPaddingByte()
         {
-            return Height * (((uint)_padding_size - Width * BitCount / 8 % (uint)_padding_size) % (uint)_padding_size);
+            return Height * NbRowPaddingByte();
+        }
+
+        /// <summary>
+        /// Bytes that end each row so that every row starts on a four-byte boundary
+        /// </summary>
+        public uint NbRowPaddingByte()
+        {
+            return ((uint)_padding_size - Width * BitCount / 8 % (uint)_padding_size) % (uint)_padding_size;
         }
 
         public byte[] ToArray()

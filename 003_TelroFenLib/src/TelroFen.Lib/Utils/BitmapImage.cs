@@ -41,7 +41,7 @@ namespace TelroFen.Lib.Utils
                 {
                     bitmap_data.Add(PixelMaker(bmp.GetPixel(x, y)));
                 }
-                bitmap_data.Add(new byte[(BitmapHeader._padding_size - img.Width * galf.image_header.BitCount / 8 % BitmapHeader._padding_size) % BitmapHeader._padding_size]);
+                bitmap_data.Add(new byte[galf.image_header.NbRowPaddingByte()]);
             }
 
             galf.image_data = bitmap_data.SelectMany(b => b).ToArray();
