@@ -16,7 +16,7 @@ internal static class OptionsBaseExtensions
         where TSource : UploaderConfiguration.OptionsBase
     {
         var attr = ((MemberExpression?)expression.Body)?.Member.GetCustomAttribute<PreferenceSaveAttribute>()!;
-        if ((attr.Environement & (ApplicationEnvironement.Development | ApplicationEnvironement.Production)) == attr.Environement)
+        if ((attr.Environement & ALL_ALLOWED) == attr.Environement)
             return source.Preferences.Get<string?>(attr.Key, defaultValue:defaultValue?.ToString());
         return !source.VolatilePreferences.ContainsKey(attr.Key) ? defaultValue?.ToString() : source.VolatilePreferences[attr.Key];
     }
@@ -28,7 +28,7 @@ internal static class OptionsBaseExtensions
         where TSource : UploaderConfiguration.OptionsBase
     {
         var attr = ((MemberExpression?)expression.Body)?.Member.GetCustomAttribute<PreferenceSaveAttribute>()!;
-        if ((attr.Environement & (ApplicationEnvironement.Development | ApplicationEnvironement.Production)) == attr.Environement)
+        if ((attr.Environement & ALL_ALLOWED) == attr.Environement)
             source.Preferences.Set<string?>(attr.Key, value?.ToString());
         else if (value == null)
             source.VolatilePreferences.Remove(attr.Key);
@@ -42,7 +42,7 @@ internal static class OptionsBaseExtensions
         where TSource : UploaderConfiguration.OptionsBase
     {
         var attr = ((MemberExpression?)expression.Body)?.Member.GetCustomAttribute<PreferenceSaveAttribute>()!;
-        if ((attr.Environement & (ApplicationEnvironement.Development | ApplicationEnvironement.Production)) == attr.Environement)
+        if ((attr.Environement & ALL_ALLOWED) == attr.Environement)
             source.Preferences.Remove(attr.Key);
         else
             source.VolatilePreferences.Remove(attr.Key);

@@ -523,7 +523,7 @@ namespace TelroFen.Lib.Configuration
                 {
                     get
                     {
-                        string value = this.Get(t => t.Port, 47808);
+                        string value = this.Get(t => t.Port, ConfigurationDefaultValues.WIFIBACNETIP_PORT);
                         return value != null ? value.ToInt() : (int?)null;
                     }
                     set => this.Set(t => t.Port, value);
@@ -608,7 +608,7 @@ namespace TelroFen.Lib.Configuration
                 {
                     get
                     {
-                        string value = this.Get(t => t.BBMDTtl, 60);
+                        string value = this.Get(t => t.BBMDTtl, ConfigurationDefaultValues.WIFIBACNETIP_BBMDTTL);
                         return value != null ? value.ToInt() : (int?)null;
                     }
                     set => this.Set(t => t.BBMDTtl, value);
@@ -671,7 +671,7 @@ namespace TelroFen.Lib.Configuration
                 [PreferenceSave(ApplicationEnvironement.All, WIFIDATETIME_SERVER)]
                 public string Server
                 {
-                    get => this.Get(t => t.Server, "time.nist.gov");
+                    get => this.Get(t => t.Server, ConfigurationDefaultValues.WIFIDATETIME_SERVER);
                     set => this.Set(t => t.Server, value);
                 }
 

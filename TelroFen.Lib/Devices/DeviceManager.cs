@@ -282,8 +282,8 @@ public class DeviceManager : IDisposable
 
     private static Size WantedImageSize(Bitmap image, UploaderIniConfig uploaderIniConfig)
     {
-        var width = 240;
-        var height = 320;
+        var width = StandbyImageLoader.DEFAULT_WIDTH;
+        var height = StandbyImageLoader.DEFAULT_HEIGHT;
         if (uploaderIniConfig.ScreenImageDetails != null && uploaderIniConfig.ScreenImageDetails.Width > 0 && uploaderIniConfig.ScreenImageDetails.Height > 0)
         {
             width = uploaderIniConfig.ScreenImageDetails.Width;

@@ -10,7 +10,7 @@ public static class YModemBlockHelper
 
     public static byte[] PadData(byte[] data, int enforceSize = 0)
     {
-        var size = enforceSize > 0 ? enforceSize : data.Length > 128 ? 1024 : 128;
+        var size = enforceSize > 0 ? enforceSize : data.Length > (int)YModemBlockSize.SMALL_BLOCK_SIZE ? (int)YModemBlockSize.BIG_BLOCK_SIZE : (int)YModemBlockSize.SMALL_BLOCK_SIZE;
 
         if (data.Length > size)
             throw TelroFenExceptions.Generic($"Too much data for a single block of {size}: {data.Length}", null); 
@@ -31,7 +31,7 @@ public static class YModemBlockHelper
         var dataPad = PadData(data);
 
         var block = new YModemBlock {
-            Header = new YModemHeader{ CodeEnum = dataPad.Length <= 128 ? ASCII_Code.ASCII_SOH : ASCII_Code.ASCII_STX },
+            Header = new YModemHeader{ CodeEnum = dataPad.Length <= (int)YModemBlockSize.SMALL_BLOCK_SIZE ? ASCII_Code.ASCII_SOH : ASCII_Code.ASCII_STX },
             Data = dataPad
         };
         block.Header.SetBlockNumber(blockCounter);
@@ -137,8 +137,8 @@ public static class YModemBlockHelper
             return (YModemBlock?)null;
 
         slice = slice.Left(block.RequiredSize);
-        block.Data = slice.Right(3).Left((int)block.RequiredDataSize);
-        block.Crc = BitConverter.ToUInt16(slice.Right(-2));
+        block.Data = slice.Right(YModemHeader.NB_BYTES).Left((int)block.RequiredDataSize);
+        block.Crc = BitConverter.ToUInt16(slice.Right(-YModemBlock.NB_BYTES_CRC));
 
         data = data.Left(startIndex).Concat([data.Right(block.RequiredSize+startIndex)]);
     

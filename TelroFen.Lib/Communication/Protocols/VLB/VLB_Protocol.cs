@@ -66,7 +66,7 @@ public class VLB_Protocol(IEventBus globalEventBus) : IVLB_Protocol
             data =  data.Skip(end + 1).ToArray();
             return null;
         }
-        var length = Convert.ToInt32(System.Text.Encoding.ASCII.GetString(data.Skip(1).Take(4).ToArray()), 16);
+        var length = Convert.ToInt32(System.Text.Encoding.ASCII.GetString(data.Skip(START_DELIMITER_LENGTH).Take(LENGTH_VALUE_LENGTH).ToArray()), 16);
         if (length < MINIMAL_LENGTH_VALUE || length + HEADER_LENGTH != end)
         {
             ReportError(VLB_ErrorCode.VLB_ERROR_INVALID_MSG_SIZE, 
@@ -74,7 +74,7 @@ public class VLB_Protocol(IEventBus globalEventBus) : IVLB_Protocol
             data =  data.Skip(end + 1).ToArray();
             return null;
         }
-        var receivedCrc  = System.Text.Encoding.ASCII.GetString(data.Skip(end - 2).Take(2).ToArray());
+        var receivedCrc  = System.Text.Encoding.ASCII.GetString(data.Skip(end - CHECKSUM_LENGTH).Take(CHECKSUM_LENGTH).ToArray());
         var receivedValue = Convert.FromHexString(receivedCrc)[0];
         var calculatedValue = CRC8_Sum.ComputeCrc(data.Skip(START_DELIMITER_LENGTH).Take(end - START_DELIMITER_LENGTH - CHECKSUM_LENGTH).ToArray());
         if (receivedValue != calculatedValue)
@@ -83,7 +83,7 @@ public class VLB_Protocol(IEventBus globalEventBus) : IVLB_Protocol
             data =  data.Skip(end + 1).ToArray();
             return null;
         }
-        var hexData = data.Skip(5).Take(length - CHECKSUM_LENGTH).ToArray();
+        var hexData = data.Skip(HEADER_LENGTH).Take(length - CHECKSUM_LENGTH).ToArray();
         data = data.Skip(end + 1).ToArray();
         try
         {

@@ -401,7 +401,7 @@ public class SerialPortComm : IDisposable
 						}
 
 						var whoString = Encoding.UTF8.GetString(r2.Value);
-						if (whoString.IndexOf("TRC_ID_STR") != -1)
+						if (whoString.IndexOf(VLB_Who.PLATFORM_TRC) != -1)
 						{
 							Who.CurrentCommandProcessor = Lib.Enums.CommandProcessor.CMD_PROCESSOR_APP;
 							var r = await this.PullThermostatInfo(_wifiHelper, _protocol);
@@ -410,7 +410,7 @@ public class SerialPortComm : IDisposable
 								return r.Value;
 							}
 						}
-						if (whoString.IndexOf("GAMMA_ID_STR") != -1)
+						if (whoString.IndexOf(VLB_Who.PLATFORM_GAMMA) != -1)
 						{
 							Who.CurrentCommandProcessor = Lib.Enums.CommandProcessor.CMD_PROCESSOR_APP;
 							var r = await this.PullThermostatInfo(_wifiHelper, _protocol);
@@ -419,12 +419,12 @@ public class SerialPortComm : IDisposable
 								return r.Value;
 							}
 						}
-						else if (whoString.IndexOf("BOOT1_ID_STR") != -1)
+						else if (whoString.IndexOf(VLB_Who.PLATFORM_BOOT1) != -1)
 						{
 							Who.CurrentCommandProcessor = Lib.Enums.CommandProcessor.CMD_PROCESSOR_MINIBOOTLOADER;
 							return whoString.ExtractThermostatInfo();
 						}
-						else if (whoString.IndexOf("BOOT2_ID_STR") != -1)
+						else if (whoString.IndexOf(VLB_Who.PLATFORM_BOOT2) != -1)
 						{
 							Who.CurrentCommandProcessor = Lib.Enums.CommandProcessor.CMD_PROCESSOR_AUTOBOOTLOADER;
 							return whoString.ExtractThermostatInfo();
