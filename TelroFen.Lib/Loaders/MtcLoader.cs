@@ -29,18 +29,18 @@ public class MtcLoader
 
     public Result<ResultEmpty, TelroFenException> Save(Mtc mtc, string pathToSave)
     {
-        var ext = mtc.LoadedMTCMapPath;
+        var loadedMtcPath = mtc.LoadedMTCMapPath;
         Result<ResultEmpty, TelroFenException> result;
-        if (ext != null && !string.IsNullOrEmpty(ext))
+        if (loadedMtcPath != null && !string.IsNullOrEmpty(loadedMtcPath))
         {
-            if (!File.Exists(ext))
+            if (!File.Exists(loadedMtcPath))
             {
-                return TelroFenExceptions.LoadedMTCFileNotFound(ext);
+                return TelroFenExceptions.LoadedMTCFileNotFound(loadedMtcPath);
             }
-            using var scopeFileResult = FileUtil.TemporaryUnzip(ext, _password);
+            using var scopeFileResult = FileUtil.TemporaryUnzip(loadedMtcPath, _password);
             var tmpMtc = mtc.ToJsonCopy();
-            tmpMtc.LATS.FilePath = mtc.LATS.FilePath.Replace(ext, scopeFileResult.TempFolderPath);
-            tmpMtc.IDUModelToCRCMapping = mtc.IDUModelToCRCMapping.ToDictionary(kv => kv.Key, kv => kv.Value.Replace(ext, scopeFileResult.TempFolderPath));
+            tmpMtc.LATS.FilePath = mtc.LATS.FilePath.Replace(loadedMtcPath, scopeFileResult.TempFolderPath);
+            tmpMtc.IDUModelToCRCMapping = mtc.IDUModelToCRCMapping.ToDictionary(kv => kv.Key, kv => kv.Value.Replace(loadedMtcPath, scopeFileResult.TempFolderPath));
             result = PrivateSave(tmpMtc, pathToSave);
         }
         else

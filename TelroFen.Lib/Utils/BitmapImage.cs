@@ -25,11 +25,11 @@ namespace TelroFen.Lib.Utils
             }
 
             Bitmap bmp = img is Bitmap source ? source : new Bitmap(img);
-            BitmapImage galf = new BitmapImage();
-            galf.image_header.Width = (uint)img.Width;
-            galf.image_header.Height = (uint)img.Height;
+            BitmapImage bitmapImage = new BitmapImage();
+            bitmapImage.image_header.Width = (uint)img.Width;
+            bitmapImage.image_header.Height = (uint)img.Height;
 
-            galf.image_header.BitCount = BitmapHeader.EncodingTypeToInfo[encoding].BitCount;
+            bitmapImage.image_header.BitCount = BitmapHeader.EncodingTypeToInfo[encoding].BitCount;
 
             Func<Color, byte[]> PixelMaker = BitmapHeader.EncodingTypeToInfo[encoding].MakePixel;
 
@@ -41,14 +41,14 @@ namespace TelroFen.Lib.Utils
                 {
                     bitmap_data.Add(PixelMaker(bmp.GetPixel(x, y)));
                 }
-                bitmap_data.Add(new byte[galf.image_header.NbRowPaddingByte()]);
+                bitmap_data.Add(new byte[bitmapImage.image_header.NbRowPaddingByte()]);
             }
 
-            galf.image_data = bitmap_data.SelectMany(b => b).ToArray();
+            bitmapImage.image_data = bitmap_data.SelectMany(b => b).ToArray();
 
-            galf.image_data = galf.image_data.PadModulo(BitmapHeader._padding_size);
+            bitmapImage.image_data = bitmapImage.image_data.PadModulo(BitmapHeader._padding_size);
 
-            return galf;
+            return bitmapImage;
         }
 
         public byte[] GetWholeImageData()

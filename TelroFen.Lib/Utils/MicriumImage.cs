@@ -25,12 +25,12 @@ namespace TelroFen.Lib.Utils
             }
 
             Bitmap bmp = img is Bitmap source ? source : new Bitmap(img);
-            MicriumImage galf = new MicriumImage();
-            galf.image_header.Width = (uint)img.Width;
-            galf.image_header.Height = (uint)img.Height;
+            MicriumImage micriumImage = new MicriumImage();
+            micriumImage.image_header.Width = (uint)img.Width;
+            micriumImage.image_header.Height = (uint)img.Height;
 
-            galf.image_header.Encoding = MicriumHeader.EncodingTypeToInfo[encoding].Encoding;
-            galf.image_header.BitCount = MicriumHeader.EncodingTypeToInfo[encoding].BitCount;
+            micriumImage.image_header.Encoding = MicriumHeader.EncodingTypeToInfo[encoding].Encoding;
+            micriumImage.image_header.BitCount = MicriumHeader.EncodingTypeToInfo[encoding].BitCount;
 
             Func<Color, byte[]> PixelMaker = MicriumHeader.EncodingTypeToInfo[encoding].MakePixel;
 
@@ -43,8 +43,8 @@ namespace TelroFen.Lib.Utils
                 }
             }
 
-            galf.image_data = bitmap_data.SelectMany(b => b).ToArray();
-            return galf;
+            micriumImage.image_data = bitmap_data.SelectMany(b => b).ToArray();
+            return micriumImage;
         }
 
         public byte[] GetWholeImageData()

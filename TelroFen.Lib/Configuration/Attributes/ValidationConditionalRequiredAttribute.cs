@@ -54,8 +54,7 @@ public class ValidationWifiBACNetIPFDREnabledConditionalRequiredAttribute(Type t
         if (value != null && !string.IsNullOrEmpty(value.ToString()))
         {
             
-            var typeName = type.Name;
-            switch (typeName)
+            switch (type.Name)
             {
                 case "Int32":
                     if (int.TryParse(value.ToString(), out _))

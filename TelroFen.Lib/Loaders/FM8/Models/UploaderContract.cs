@@ -45,9 +45,8 @@ public class UploaderContract
 	public Dictionary<string, string> GetCategories(ApplicationLanguage language)
 	{
 		var selectedLanguage = Languages.Single(l => l.Name == language.Description());
-		var dictionary = selectedLanguage
+		return selectedLanguage
 			.Categories.ToDictionary(x => x.Group, x => x.Name);
-		return dictionary;
 	}
 }
 

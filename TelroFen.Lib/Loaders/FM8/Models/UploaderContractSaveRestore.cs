@@ -50,8 +50,7 @@ public class UploaderContractSaveRestore
 		try
 		{
 			using var writer = new StreamWriter(cfgContentStream);
-			var json = this.ToJson();
-			await writer.WriteAsync(json);
+			await writer.WriteAsync(this.ToJson());
 			return ResultEmpty.Empty;
 		}
 		catch (Exception e)
