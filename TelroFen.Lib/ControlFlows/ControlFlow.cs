@@ -136,12 +136,12 @@ namespace TelroFen.Lib.ControlFlows
                                 //in the while reboot sequence
                                 _deviceContext.DeviceContextEventBus.Publish(ControlFlowOnHoldEvent.Create(true));
 
-                                using (var _rebootSemaphoreSlimLock = await _fileUploadLock.WaitAsyncAndScope().ConfigureAwait(false))
+                                using (var _fileUploadLockScope = await _fileUploadLock.WaitAsyncAndScope().ConfigureAwait(false))
                                 {
                                     _deviceContext.DeviceContextEventBus.Publish(ControlFlowOnHoldEvent.Create(false));
                                     miniBootloaderPackageStep.State = PackageStepState.InProgress;
-                                    var eventMiniBootoaderStep = ControlFlowPackageStepEvent.Create(miniBootloaderPackageStep);
-                                    _deviceContext.DeviceContextEventBus.Publish(eventMiniBootoaderStep);
+                                    var eventMiniBootloaderStep = ControlFlowPackageStepEvent.Create(miniBootloaderPackageStep);
+                                    _deviceContext.DeviceContextEventBus.Publish(eventMiniBootloaderStep);
 
                                     var watch = Stopwatch.StartNew();
                                     var result = await UploadAutoBootloader(miniBootloaderPackageStep).ConfigureAwait(false);
@@ -149,7 +149,7 @@ namespace TelroFen.Lib.ControlFlows
                                     step.Duration = watch.Elapsed;
 
                                     step.State = result.IsFailure ? PackageStepState.CompletedWithError : PackageStepState.Completed;
-                                    _deviceContext.DeviceContextEventBus.Publish(eventMiniBootoaderStep);
+                                    _deviceContext.DeviceContextEventBus.Publish(eventMiniBootloaderStep);
                                 }
                             }
                             break;
@@ -163,8 +163,8 @@ namespace TelroFen.Lib.ControlFlows
                                 }
 
                                 rebootToBootloaderPackageStep.State = PackageStepState.InProgress;
-                                var eventRebootToMiniBootloader = ControlFlowEvent.Create(rebootToBootloaderPackageStep);
-                                _deviceContext.DeviceContextEventBus.Publish(eventRebootToMiniBootloader);
+                                var eventRebootToBootloader = ControlFlowEvent.Create(rebootToBootloaderPackageStep);
+                                _deviceContext.DeviceContextEventBus.Publish(eventRebootToBootloader);
 
                                 Result? rslt = null;
                                 //We remove access to event bus while using rebootSemaphoreSlim to not have reply to UI or other message when sending
@@ -176,8 +176,7 @@ namespace TelroFen.Lib.ControlFlows
                                     _deviceContext.DeviceContextEventBus.Publish(ControlFlowOnHoldEvent.Create(false));
 
                                     var watch = Stopwatch.StartNew();
-                                    var result = await GoToAutoBootloader().ConfigureAwait(false);
-                                    rslt = result;
+                                    rslt = await GoToAutoBootloader().ConfigureAwait(false);
                                     watch.Stop();
                                     step.Duration = watch.Elapsed;
                                 }
@@ -185,13 +184,13 @@ namespace TelroFen.Lib.ControlFlows
                                 if (rslt != null && rslt.Value.IsFailure)
                                 {
                                     rebootToBootloaderPackageStep.State = PackageStepState.CompletedWithError;
-                                    _deviceContext.DeviceContextEventBus.Publish(eventRebootToMiniBootloader);
+                                    _deviceContext.DeviceContextEventBus.Publish(eventRebootToBootloader);
 
                                     return rslt.Value;
                                 }
 
                                 rebootToBootloaderPackageStep.State = PackageStepState.Completed;
-                                _deviceContext.DeviceContextEventBus.Publish(eventRebootToMiniBootloader);
+                                _deviceContext.DeviceContextEventBus.Publish(eventRebootToBootloader);
                             }
                             break;
 
@@ -201,12 +200,12 @@ namespace TelroFen.Lib.ControlFlows
                                 //in the while reboot sequence
                                 _deviceContext.DeviceContextEventBus.Publish(ControlFlowOnHoldEvent.Create(true));
 
-                                using (var _rebootSemaphoreSlimLock = await _fileUploadLock.WaitAsyncAndScope().ConfigureAwait(false))
+                                using (var _fileUploadLockScope = await _fileUploadLock.WaitAsyncAndScope().ConfigureAwait(false))
                                 {
                                     _deviceContext.DeviceContextEventBus.Publish(ControlFlowOnHoldEvent.Create(false));
                                     bootloaderPackageStep.State = PackageStepState.InProgress;
-                                    var eventMiniBootoaderStep = ControlFlowPackageStepEvent.Create(step);
-                                    _deviceContext.DeviceContextEventBus.Publish(eventMiniBootoaderStep);
+                                    var eventBootloaderStep = ControlFlowPackageStepEvent.Create(step);
+                                    _deviceContext.DeviceContextEventBus.Publish(eventBootloaderStep);
 
                                     var watch = Stopwatch.StartNew();
                                     Result<ResultEmpty, TelroFenException> result;
@@ -253,7 +252,7 @@ namespace TelroFen.Lib.ControlFlows
                                     step.Duration = watch.Elapsed;
 
                                     bootloaderPackageStep.State = result.IsFailure ? PackageStepState.CompletedWithError : PackageStepState.Completed;
-                                    _deviceContext.DeviceContextEventBus.Publish(eventMiniBootoaderStep);
+                                    _deviceContext.DeviceContextEventBus.Publish(eventBootloaderStep);
                                 }
                             }
                             break;
@@ -267,8 +266,8 @@ namespace TelroFen.Lib.ControlFlows
                                 }
 
                                 rebootToApplicationPackageStep.State = PackageStepState.InProgress;
-                                var eventRebootToMiniBootloader = ControlFlowEvent.Create(rebootToApplicationPackageStep);
-                                _deviceContext.DeviceContextEventBus.Publish(eventRebootToMiniBootloader);
+                                var eventRebootToApplication = ControlFlowEvent.Create(rebootToApplicationPackageStep);
+                                _deviceContext.DeviceContextEventBus.Publish(eventRebootToApplication);
 
                                 //We remove access to event bus while using rebootSemaphoreSlim to not have reply to UI or other message when sending
                                 //in the while reboot sequence
@@ -284,7 +283,7 @@ namespace TelroFen.Lib.ControlFlows
                                     step.Duration = watch.Elapsed;
 
                                     rebootToApplicationPackageStep.State = result.IsFailure ? PackageStepState.CompletedWithError : PackageStepState.Completed;
-                                    _deviceContext.DeviceContextEventBus.Publish(eventRebootToMiniBootloader);
+                                    _deviceContext.DeviceContextEventBus.Publish(eventRebootToApplication);
                                 }
                             }
                             break;
@@ -487,7 +486,7 @@ namespace TelroFen.Lib.ControlFlows
         public async Task<Result<ResultEmpty, TelroFenException>> WaitForFileUploadReady(AUTO_BOOTLOADER_COMMANDS cmd) => await WaitForFileUploadReady(EncodeMenuCommand(cmd), DEFAULT_WAIT_FILE_UPLOAD_READY_MS).ConfigureAwait(false);
         public async Task<Result<ResultEmpty, TelroFenException>> WaitForFileUploadReady(MINI_BOOTLOADER_COMMANDS cmd) => await WaitForFileUploadReady(EncodeMenuCommand(cmd), DEFAULT_WAIT_FILE_UPLOAD_READY_MS).ConfigureAwait(false);
 
-        public async Task<Result<ResultEmpty, TelroFenException>> WaitForFileUploadReady(byte[] cmd, int timeout_ms = 5000)
+        public async Task<Result<ResultEmpty, TelroFenException>> WaitForFileUploadReady(byte[] cmd, int timeout_ms = DEFAULT_WAIT_FILE_UPLOAD_READY_MS)
         {
             var promise = new TaskCompletionSource<bool>();
 
@@ -520,7 +519,7 @@ namespace TelroFen.Lib.ControlFlows
                 if (await Task.WhenAny(promise.Task, readerTask).ConfigureAwait(false) == readerTask)
                     return TelroFenExceptions.ControlFlowTimeout($"Waiting on file upload ready");
             }
-            return await _deviceContext.YModemFileTransfer.WaitForFileTransferReadyFeedback(timeout_ms: 3000).ConfigureAwait(false);            
+            return await _deviceContext.YModemFileTransfer.WaitForFileTransferReadyFeedback(timeout_ms: YModemFileTransfer.DEFAULT_WAIT_C_CHAR).ConfigureAwait(false);            
         }
 
         public async Task<Result<ResultEmpty, TelroFenException>> UploadFile(PackageStep step)

@@ -85,9 +85,7 @@ public class WifiHelper
         if (message2.Value.CommandTypeEnum != VLB_COMMAND.VLB_COMMAND_WIFI_RX)
             return TelroFenExceptions.Generic($"Expected a Wifi RX message, got {message2.Value.CommandType}");
         
-        var coapresult = _coapPdu.FromPduData(message2.Value.Payload);
-        
-        return coapresult;
+        return _coapPdu.FromPduData(message2.Value.Payload);
     }
     
     
@@ -136,9 +134,9 @@ public class WifiHelper
         Result<CoapMessage, TelroFenException> result 
         )
     {
-        var arg1 = Validate(awaitedCode, awaitedToken, result);
-        if (arg1.IsFailure)
-            return arg1.Error;
+        var validation = Validate(awaitedCode, awaitedToken, result);
+        if (validation.IsFailure)
+            return validation.Error;
         
         return result.Value.Payload.ToArray();
     }
@@ -207,7 +205,7 @@ public class WifiHelper
     
     public async Task<Result> Ping(SerialPortComm port)
     {
-        var bnd = await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_PING, "ping", null);
+        var bnd = await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_PING, CoAP_Uri.URI_PING, null);
         var bnd2 = await ContinueWithWifiRx(port, bnd);
         
         if (bnd2.IsFailure)
@@ -222,7 +220,7 @@ public class WifiHelper
 
     public async Task<Result<String, TelroFenException>> GetSalt(SerialPortComm port, JsonObject payload)
     {
-        var bnd = await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_SALT, "salt", payload);
+        var bnd = await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_SALT, CoAP_Uri.URI_SALT, payload);
         var bnd2 = await ContinueWithWifiRx(port, bnd);
         if (bnd2.IsSuccess && CoAP_Pdu.Compare(bnd2.Value.Code, CoapMessageCodes.Unauthorized))
         {
@@ -238,7 +236,7 @@ public class WifiHelper
 
 	public async Task<Result<String, TelroFenException>> GetNewSalt(SerialPortComm port)
     {
-        var bnd = await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_SALT_NEW, "salt", JsonNode.Parse("{}").AsObject());
+        var bnd = await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_SALT_NEW, CoAP_Uri.URI_SALT, JsonNode.Parse("{}").AsObject());
         var bnd2 = await ContinueWithWifiRx(port,bnd);
         
         return ParseJsonAndExtract(bnd2,CoapMessageCodes.Content,COAP_TOKEN.COAP_TOKEN_SALT_NEW, (x => WifiJsonObjectExtension.ExtractSalt(x)));
@@ -248,13 +246,13 @@ public class WifiHelper
     public async Task<Result<ResultEmpty, TelroFenException>> PostUser(SerialPortComm port, JsonObject payload)
         => Validate(CoapMessageCodes.Changed, 
             COAP_TOKEN.COAP_TOKEN_POST_USER, 
-            await MakeTxPostRequest(port, COAP_TOKEN.COAP_TOKEN_POST_USER, "user", payload)
+            await MakeTxPostRequest(port, COAP_TOKEN.COAP_TOKEN_POST_USER, CoAP_Uri.URI_USER, payload)
                 .Bind(token => ContinueWithWifiRx(port, token)));
     
     
     public async Task<Result<ResultEmpty, TelroFenException>> PutUser(SerialPortComm port, JsonObject payload)
     {
-        var bnd2 = await MakeTxPutRequest(port, COAP_TOKEN.COAP_TOKEN_PUT_USER, "user", payload);
+        var bnd2 = await MakeTxPutRequest(port, COAP_TOKEN.COAP_TOKEN_PUT_USER, CoAP_Uri.URI_USER, payload);
         var bnd3 = await ContinueWithWifiRx(port,bnd2);
         
         if (bnd3.IsSuccess && CoAP_Pdu.Compare(bnd3.Value.Code, CoapMessageCodes.Forbidden))
@@ -270,51 +268,51 @@ public class WifiHelper
 
     
     public async Task<Result<TimeResponse, TelroFenException>> GetTime(SerialPortComm port, JsonObject payload)
-        => ParseJsonAndExtract<TimeResponse>(await ContinueWithWifiRx(port, await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_GET_TIME, "time", payload)), CoapMessageCodes.Content, COAP_TOKEN.COAP_TOKEN_GET_TIME, (x => WifiJsonObjectExtension.ExtractTime(x)));
+        => ParseJsonAndExtract<TimeResponse>(await ContinueWithWifiRx(port, await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_GET_TIME, CoAP_Uri.URI_TIME, payload)), CoapMessageCodes.Content, COAP_TOKEN.COAP_TOKEN_GET_TIME, (x => WifiJsonObjectExtension.ExtractTime(x)));
 
 
     public async Task<Result<ResultEmpty, TelroFenException>> PostTime(SerialPortComm port, JsonObject payload)
         => Validate(CoapMessageCodes.Changed, COAP_TOKEN.COAP_TOKEN_POST_TIME,
-            await MakeTxPostRequest(port, COAP_TOKEN.COAP_TOKEN_POST_TIME, "time", payload)
+            await MakeTxPostRequest(port, COAP_TOKEN.COAP_TOKEN_POST_TIME, CoAP_Uri.URI_TIME, payload)
                 .Bind(token => ContinueWithWifiRx(port, token)));
     
 
     public async Task<Result<WifiResponse, TelroFenException>> GetWifi(SerialPortComm port, JsonObject payload)
-        => ParseJsonAndExtract<WifiResponse>(await ContinueWithWifiRx(port, await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_GET_WIFI, "wifi", payload)), CoapMessageCodes.Content, COAP_TOKEN.COAP_TOKEN_GET_WIFI, (x =>WifiJsonObjectExtension.ExtractWifi(x)));
+        => ParseJsonAndExtract<WifiResponse>(await ContinueWithWifiRx(port, await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_GET_WIFI, CoAP_Uri.URI_WIFI, payload)), CoapMessageCodes.Content, COAP_TOKEN.COAP_TOKEN_GET_WIFI, (x =>WifiJsonObjectExtension.ExtractWifi(x)));
 
     
     public async Task<Result<ResultEmpty, TelroFenException>> PostWifi(SerialPortComm port, JsonObject payload)
         => Validate(CoapMessageCodes.Changed, COAP_TOKEN.COAP_TOKEN_POST_WIFI,
-            await MakeTxPostRequest(port, COAP_TOKEN.COAP_TOKEN_POST_WIFI, "wifi", payload)
+            await MakeTxPostRequest(port, COAP_TOKEN.COAP_TOKEN_POST_WIFI, CoAP_Uri.URI_WIFI, payload)
                 .Bind(token => ContinueWithWifiRx(port, token)));
 
 
     public async Task<Result<NetworkResponse, TelroFenException>> GetNetwork(SerialPortComm port, JsonObject payload)
-        => ParseJsonAndExtract<NetworkResponse>(await ContinueWithWifiRx(port, await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_GET_NETWORK, "network", payload)), CoapMessageCodes.Content, COAP_TOKEN.COAP_TOKEN_GET_NETWORK, (x =>WifiJsonObjectExtension.ExtractNetwork(x)));
+        => ParseJsonAndExtract<NetworkResponse>(await ContinueWithWifiRx(port, await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_GET_NETWORK, CoAP_Uri.URI_NETWORK, payload)), CoapMessageCodes.Content, COAP_TOKEN.COAP_TOKEN_GET_NETWORK, (x =>WifiJsonObjectExtension.ExtractNetwork(x)));
 
     
     public async Task<Result<ResultEmpty, TelroFenException>> PostNetwork(SerialPortComm port, JsonObject payload)
         => Validate(CoapMessageCodes.Changed, COAP_TOKEN.COAP_TOKEN_POST_NETWORK,
-            await MakeTxPostRequest(port, COAP_TOKEN.COAP_TOKEN_POST_NETWORK, "network", payload)
+            await MakeTxPostRequest(port, COAP_TOKEN.COAP_TOKEN_POST_NETWORK, CoAP_Uri.URI_NETWORK, payload)
                 .Bind(token => ContinueWithWifiRx(port, token)));
 
 
     public async Task<Result<BACnetResponse, TelroFenException>> GetBACnet(SerialPortComm port, JsonObject payload)
-        => ParseJsonAndExtract<BACnetResponse>(await ContinueWithWifiRx(port, await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_GET_BACNET, "bacnet", payload)), CoapMessageCodes.Content, COAP_TOKEN.COAP_TOKEN_GET_BACNET, (x => WifiJsonObjectExtension.ExtractBACnet(x)));
+        => ParseJsonAndExtract<BACnetResponse>(await ContinueWithWifiRx(port, await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_GET_BACNET, CoAP_Uri.URI_BACNET, payload)), CoapMessageCodes.Content, COAP_TOKEN.COAP_TOKEN_GET_BACNET, (x => WifiJsonObjectExtension.ExtractBACnet(x)));
     
 
     public async Task<Result<ResultEmpty, TelroFenException>> PostBACnet(SerialPortComm port, JsonObject payload)
         => Validate(CoapMessageCodes.Changed, COAP_TOKEN.COAP_TOKEN_POST_BACNET,
-            await MakeTxPostRequest(port, COAP_TOKEN.COAP_TOKEN_POST_BACNET, "bacnet", payload)
+            await MakeTxPostRequest(port, COAP_TOKEN.COAP_TOKEN_POST_BACNET, CoAP_Uri.URI_BACNET, payload)
                 .Bind(token => ContinueWithWifiRx(port, token)));
 
     
     public async Task<Result<InfoResponse, TelroFenException>> GetInfo(SerialPortComm port, JsonObject payload)
-        => ParseJsonAndExtract<InfoResponse>(await ContinueWithWifiRx(port, await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_GET_INFO, "info", payload)), CoapMessageCodes.Content, COAP_TOKEN.COAP_TOKEN_GET_INFO, (x => WifiJsonObjectExtension.ExtractInfo(x)));
+        => ParseJsonAndExtract<InfoResponse>(await ContinueWithWifiRx(port, await MakeTxGetRequest(port, COAP_TOKEN.COAP_TOKEN_GET_INFO, CoAP_Uri.URI_INFO, payload)), CoapMessageCodes.Content, COAP_TOKEN.COAP_TOKEN_GET_INFO, (x => WifiJsonObjectExtension.ExtractInfo(x)));
     
 
     public async Task<Result<ResultEmpty, TelroFenException>> PostInfo(SerialPortComm port, JsonObject payload)
         => Validate(CoapMessageCodes.Changed, COAP_TOKEN.COAP_TOKEN_POST_INFO,
-            await MakeTxPostRequest(port, COAP_TOKEN.COAP_TOKEN_POST_INFO, "info", payload)
+            await MakeTxPostRequest(port, COAP_TOKEN.COAP_TOKEN_POST_INFO, CoAP_Uri.URI_INFO, payload)
                 .Bind(token => ContinueWithWifiRx(port, token)));
 }

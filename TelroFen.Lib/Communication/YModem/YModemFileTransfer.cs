@@ -223,7 +223,7 @@ namespace TelroFen.Lib.Communication.YModem
         }
 
 
-        public async Task<Result<ResultEmpty, TelroFenException>> WaitForFileTransferReadyFeedback(int timeout_ms = 3000)
+        public async Task<Result<ResultEmpty, TelroFenException>> WaitForFileTransferReadyFeedback(int timeout_ms = DEFAULT_WAIT_C_CHAR)
         {
             var logger = StaticServiceProvider.Provider.GetService<ILogger>();
 
@@ -288,7 +288,7 @@ namespace TelroFen.Lib.Communication.YModem
                     throw TelroFenExceptions.YModemBlockBadBlockNumber(block.Header.BlockNumber, blockBuilderCounter.IntCounter);
             }
 
-            async Task SendReadyDefenderTask()
+            async Task SendReadyFeedbackTask()
             {
                 var cmd = Encoding.UTF8.GetBytes(BootloaderMenuCommands.MENU_FILE_FEEDBACK_READY.GetMenuString());
                 while (sendReadyFeedback)
@@ -302,7 +302,7 @@ namespace TelroFen.Lib.Communication.YModem
             {
                 using var fileStream = File.Create(step.Filename);
 
-                sendReadyTask = Task.Run(SendReadyDefenderTask);
+                sendReadyTask = Task.Run(SendReadyFeedbackTask);
 
                 var firstPacketResponse = await _port.WaitYModemData(5000).ConfigureAwait(false);
                 sendReadyFeedback = false;
