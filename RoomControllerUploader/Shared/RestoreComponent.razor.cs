@@ -74,7 +74,7 @@ public partial class RestoreComponent : BaseComponent
         }, (context, point, status, requestData) =>
         {
             _logger.Error($"Restore contract error: {status} com{context.Port} DBPointID:{point.Id} request:{requestData.ToHex()} requestLiteral: {Encoding.UTF8.GetString(requestData)}");
-            _failDbPoints.AddOrUpdate((ushort)new UInt16Converter().ConvertFromString(point.Id), $"{point.Id}-{StateHasStimuliLName(point.Id)}");
+            _failDbPoints.AddOrUpdate((ushort)new UInt16Converter().ConvertFromString(point.Id), $"{point.Id}-{GetPointName(point.Id)}");
             GlobalEventBus.Publish(new HistoryEvent(global::TelroFen.Lib.Events.HistoryEvenSeverity.Error, $"IDS_SAVE_RESTORE_RESTORE_{status}", context.Port, point.Id, point.Min, point.Max, point.Value));
         }, async (context, result) =>
         {
@@ -94,10 +94,10 @@ public partial class RestoreComponent : BaseComponent
         await StateHasChangedAsync();
         GlobalEventBus.Publish(RestoreCompleted.Create(DeviceContext));
 
-        string StateHasStimuliLName(string looking_key)
+        string GetPointName(string looking_key)
         {
             try { return restoredContract?.Device?.DbPoints.First(x => x.Id == looking_key).Name.GetLanguage(Language); }
-            catch (Exception) { return ((VLB_DB_ID?)looking_key.FromHexStringValue<VLB_DB_ID, ushort>()).ToString() ?? string.Empty; }
+            catch (Exception) { return looking_key.FromHexStringValue<VLB_DB_ID, ushort>().ToString() ?? string.Empty; }
         }
     }
 }
