@@ -27,8 +27,8 @@ public class ThermostatModels
 
     public static ThermostatModels Create(string jsonFilename)
     {
-        var inquiryString = File.ReadAllText(jsonFilename);
-        return new ThermostatModels(inquiryString.FromJson<IList<ThermostatModel>>()!.ToDictionary(x => x.Id, x => x.Name));
+        var json = File.ReadAllText(jsonFilename);
+        return new ThermostatModels(json.FromJson<IList<ThermostatModel>>()!.ToDictionary(x => x.Id, x => x.Name));
     }
 }
 
