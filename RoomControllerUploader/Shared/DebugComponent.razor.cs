@@ -239,7 +239,7 @@ public class DebugComponent : BaseComponent
 
     private void SetWindowHD()
     {
-        var x = new WindowPlacement
+        var placement = new WindowPlacement
         {
             length = 44,
             flags = 0,
@@ -272,7 +272,7 @@ public class DebugComponent : BaseComponent
                 Height = 1073
             }
         };
-        NativeWindowUtilities.SetWindowPlacement(((WinUI.App)Microsoft.Maui.MauiWinUIApplication.Current).WindowHandle, x);
+        NativeWindowUtilities.SetWindowPlacement(((WinUI.App)Microsoft.Maui.MauiWinUIApplication.Current).WindowHandle, placement);
     }
 
 
