@@ -49,13 +49,13 @@ namespace RoomControllerUploader.Pages
                 GlobalEventBus.SubscribeAsync<DevicesChanged>(EventBusOnDevicesChanged),
                 GlobalEventBus.SubscribeAsync<UpgradeUpdateChangedEvent>(EventBusOnUpgradeUpdateChanged),
                 GlobalEventBus.SubscribeAsync<UIValueChangedEvent>(OnUiValueChanged),
-                GlobalEventBus.SubscribeAsync<DevicesChanged>(async evt => await ShowThermstatMessage(evt.Selected.Count())),
-                GlobalEventBus.SubscribeAsync<ComPortSelectionChangedEvent>(async evt => await ShowThermstatMessage(evt.SelectedDeviceContexts.Count())),
+                GlobalEventBus.SubscribeAsync<DevicesChanged>(async evt => await ShowThermostatMessage(evt.Selected.Count())),
+                GlobalEventBus.SubscribeAsync<ComPortSelectionChangedEvent>(async evt => await ShowThermostatMessage(evt.SelectedDeviceContexts.Count())),
                 GlobalEventBus.SubscribeAsync<UIValueChangedEvent>(async evt =>
                 {
                     if (evt.Value == UIValueChangedEvent.UIValueChangedValue.Reset)
                     {
-                        await ShowThermstatMessage(Manager.SelectedDeviceContexts.Count);
+                        await ShowThermostatMessage(Manager.SelectedDeviceContexts.Count);
                     }
                 }),
             });
@@ -63,10 +63,10 @@ namespace RoomControllerUploader.Pages
             _modalError = false;
             await SetGroupedDevice();
             await base.OnInitializedAsync();
-            await ShowThermstatMessage(Manager.SelectedDeviceContexts.Count);
+            await ShowThermostatMessage(Manager.SelectedDeviceContexts.Count);
         }
 
-        private async Task ShowThermstatMessage(int count)
+        private async Task ShowThermostatMessage(int count)
         {
             if (count > 0)
             {

@@ -73,12 +73,12 @@ public class DownloadLogComponent : BaseComponent
     
     protected override void OnInitialized()
     {
-        SubscriptionTokens.Add(GlobalEventBus.SubscribeAsync<ControlFlowCanStartDownloadLog>(EventOnControlControlFlowCanStartDownloadLog));
+        SubscriptionTokens.Add(GlobalEventBus.SubscribeAsync<ControlFlowCanStartDownloadLog>(EventOnControlFlowCanStartDownloadLog));
         base.OnInitialized();
     }
 
 
-    private async Task EventOnControlControlFlowCanStartDownloadLog(ControlFlowCanStartDownloadLog evt)
+    private async Task EventOnControlFlowCanStartDownloadLog(ControlFlowCanStartDownloadLog evt)
     {
         _debugShowDuration = Configuration.Debug.DisplayStepDuration;
         _packageSteps = evt.Package.CloneSteps(evt.CancellationToken);

@@ -20,12 +20,12 @@ public partial class UploadDeviceComponent : BaseComponent
 
     protected override void OnInitialized()
     {
-        SubscriptionTokens.Add(GlobalEventBus.SubscribeAsync<ControlFlowCanStartUploadEvent>(EventOnControlControlFlowCanStartUpload));
+        SubscriptionTokens.Add(GlobalEventBus.SubscribeAsync<ControlFlowCanStartUploadEvent>(EventOnControlFlowCanStartUpload));
 
         base.OnInitialized();
     }
 
-    private async Task EventOnControlControlFlowCanStartUpload(ControlFlowCanStartUploadEvent evt)
+    private async Task EventOnControlFlowCanStartUpload(ControlFlowCanStartUploadEvent evt)
     {
         try
         {
