@@ -78,7 +78,7 @@ public partial class UpgradeComponent : BaseComponent
 			GlobalEventBus.Publish<UIValueChangedEvent>(UIValueChangedEvent.Empty);
 		}
 	}
-	private bool _fontBinEnabled
+	private bool _fontBinDisabled
 	{
 		get => string.IsNullOrWhiteSpace(_fontBin);
 	}
@@ -191,7 +191,7 @@ public partial class UpgradeComponent : BaseComponent
 
 	private void UpdateDowngradeDeviceList()
 	{
-		List<DeviceContext> check = new();
+		List<DeviceContext> downgradeDevices = new();
 
 		if (_packageBinChecked)
 		{
@@ -205,12 +205,12 @@ public partial class UpgradeComponent : BaseComponent
 				foreach (var device in Manager.SelectedDeviceContexts)
 				{
 					if (device.Thermostat.IsVersionDowngrade(packageVersion))
-						check.Add(device);
+						downgradeDevices.Add(device);
 				}
 			}
 		}
 
-		_downgradeDevices = check;
+		_downgradeDevices = downgradeDevices;
 	}
 
 	private async Task OnFm8PickedFromModelSelection()
