@@ -14,7 +14,7 @@ public class HistoryComponent : BaseComponent
 {
     private const string ScopeAttribute = "b-rfpgbfcu35";
 
-    #region Very Fields
+    #region Fields
 
     private List<HistoryEvent> _logs = new();
 
@@ -66,7 +66,7 @@ public class HistoryComponent : BaseComponent
         {
             builder.OpenElement(101, "div");
             builder.AddAttribute(102, "data-id");
-            builder.AddAttribute(103, "title", $"{log.Time:HH:mm:ss} - {Localizer.GetString(log.ResourceKey, (object[])log.Args).Value}");
+            builder.AddAttribute(103, "title", $"{log.Time:HH:mm:ss} - {Localizer.GetString(log.ResourceKey, log.Args).Value}");
             builder.AddAttribute(104, "class", "log");
             builder.AddAttribute(105, ScopeAttribute);
 
@@ -83,7 +83,7 @@ public class HistoryComponent : BaseComponent
             builder.OpenElement(113, "span");
             builder.AddAttribute(114, "class", "message");
             builder.AddAttribute(115, ScopeAttribute);
-            builder.AddContent(116, Localizer.GetString(log.ResourceKey, (object[])log.Args).Value);
+            builder.AddContent(116, Localizer.GetString(log.ResourceKey, log.Args).Value);
             builder.CloseElement();
 
             builder.CloseElement();
