@@ -257,7 +257,7 @@ public class ProgramDeviceRowComponent : BaseComponent
 
             var response_result = await serialPortComm.Request(request_bytes, 5000);
 
-            if (response_result.IsFailure || response_result.Value.ToVLB_MessageWriteResponse().Status != 0)
+            if (response_result.IsFailure || response_result.Value.ToVLB_MessageWriteResponse().Status != (byte)VLB_ErrorCode.VLB_ERROR_NONE)
             {
                 _logger.Error($"Point {point.Key} failed com{deviceContext.Port} with data {point.Value.ToHex()}");
                 failedMessages.AddOrUpdate(point.Key, response_result.IsFailure ? VLB_ErrorCode.LOCAL_ERROR_LISTENING_FAILED : response_result.Value.ToVLB_MessageWriteResponse().StatusEnum);
