@@ -341,7 +341,7 @@ namespace RoomControllerUploader.Pages
             _controlsDisabled = true;
             UploaderContract contract = Manager.Loader.Contract;
 
-            UploaderContractSaveRestore u = await deviceContext.PullThermostatContract(
+            UploaderContractSaveRestore savedContract = await deviceContext.PullThermostatContract(
                 Configuration,
                 _protocol,
                 (context, count) =>
@@ -377,17 +377,16 @@ namespace RoomControllerUploader.Pages
                     StateHasChanged();
                 }
             );
-            u.ApiVersion = BACKUP_VERSION;
+            savedContract.ApiVersion = BACKUP_VERSION;
 
             if (File.Exists(filepath.Value))
             {
                 var fileInfo = new FileInfo(filepath.Value);
-                var fullName = fileInfo.FullName;
-                File.Move(fullName,
+                File.Move(fileInfo.FullName,
                     $"{fileInfo.FullName.Substring(0, fileInfo.FullName.LastIndexOf(fileInfo.Extension))}.{DateTime.Now.Ticks}{fileInfo.Extension}");
             }
 
-            await u.Save(File.OpenWrite(filepath.Value));
+            await savedContract.Save(File.OpenWrite(filepath.Value));
         }
 
         private async Task CloseSaveModal()
