@@ -30,89 +30,89 @@ public class WifiUploadComponent : BaseComponent
     private Dictionary<DeviceContext, bool> _completedDeviceContexts;
     [Inject] private SerialPortMonitor SerialPortMonitor { get; set; }
     
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "button");
-        __builder.AddAttribute(1, "type", "button");
+        builder.OpenElement(0, "button");
+        builder.AddAttribute(1, "type", "button");
 
-        __builder.AddAttribute(2, "disabled", 
-            (bool)_uploadDisabled);
+        builder.AddAttribute(2, "disabled", 
+            _uploadDisabled);
        
-        __builder.AddAttribute(3, "class", "btn btn-primary");
-        __builder.AddAttribute(4, "onclick", 
+        builder.AddAttribute(3, "class", "btn btn-primary");
+        builder.AddAttribute(4, "onclick", 
             Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, 
                 OnUploadAction));
-        __builder.AddContent(5, Localizer.GetString("IDS_BTN_UPLOAD"));
-        __builder.CloseElement();
-        __builder.AddMarkupContent(6, "\r\n\r\n");
-        __builder.OpenComponent<BlazorStrap.V5.BSModal>(7);
-        __builder.AddComponentParameter(8, "IsCentered", 
-            (object)(bool)(true));
-        __builder.AddComponentParameter(9, "HasCloseButton", 
-            (object)(bool)(false));
-        __builder.AddComponentParameter(10, "AllowScroll", 
-            (object)(bool)(false));
-        __builder.AddComponentParameter(11, "IsStaticBackdrop", 
-            (object)(bool)(true));
-        __builder.AddAttribute(12, "Header",
-            (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
-                __builder2.OpenElement(13, "span");
-                __builder2.AddContent(14, Localizer.GetString("IDS_WIFI_UPLOAD_NOTICE"));
-                __builder2.CloseElement();
+        builder.AddContent(5, Localizer.GetString("IDS_BTN_UPLOAD"));
+        builder.CloseElement();
+        builder.AddMarkupContent(6, "\r\n\r\n");
+        builder.OpenComponent<BlazorStrap.V5.BSModal>(7);
+        builder.AddComponentParameter(8, "IsCentered", 
+            true);
+        builder.AddComponentParameter(9, "HasCloseButton", 
+            false);
+        builder.AddComponentParameter(10, "AllowScroll", 
+            false);
+        builder.AddComponentParameter(11, "IsStaticBackdrop", 
+            true);
+        builder.AddAttribute(12, "Header",
+            (Microsoft.AspNetCore.Components.RenderFragment)((header) => {
+                header.OpenElement(13, "span");
+                header.AddContent(14, Localizer.GetString("IDS_WIFI_UPLOAD_NOTICE"));
+                header.CloseElement();
             }
         ));
-        __builder.AddAttribute(15, "Content",
-            (Microsoft.AspNetCore.Components.RenderFragment<BlazorStrap.Shared.Components.Modal.BSModalBase>)((context) => (__builder2) => {
+        builder.AddAttribute(15, "Content",
+            (Microsoft.AspNetCore.Components.RenderFragment<BlazorStrap.Shared.Components.Modal.BSModalBase>)((context) => (content) => {
                 if (_readyToUpload)
                 {
                     foreach (var d in SelectedAuthenticatedWifiDeviceContexts)
                     {
-                        __builder2.OpenComponent<RoomControllerUploader.Shared.WifiUploadDeviceComponent>(16);
-                        __builder2.AddComponentParameter(17, "DeviceContext", 
-                            (object)(DeviceContext)(d));
-                        __builder2.CloseComponent();
+                        content.OpenComponent<RoomControllerUploader.Shared.WifiUploadDeviceComponent>(16);
+                        content.AddComponentParameter(17, "DeviceContext", 
+                            d);
+                        content.CloseComponent();
                     }   
                 }
             }
         ));
-        __builder.AddAttribute(18, "Footer", 
-            (Microsoft.AspNetCore.Components.RenderFragment<BlazorStrap.Shared.Components.Modal.BSModalBase>)((context) => (__builder2) => {
-                __builder2.OpenComponent<BlazorStrap.V5.BSButton>(19);
-                __builder2.AddComponentParameter(20, "IsDisabled", 
-                    (object)(bool)(!_canCancel));
-                __builder2.AddComponentParameter(21, "Color", 
-                    (object)(BlazorStrap.BSColor)(BlazorStrap.BSColor.Danger));
-                __builder2.AddComponentParameter(22, "onclick", 
+        builder.AddAttribute(18, "Footer", 
+            (Microsoft.AspNetCore.Components.RenderFragment<BlazorStrap.Shared.Components.Modal.BSModalBase>)((context) => (footer) => {
+                footer.OpenComponent<BlazorStrap.V5.BSButton>(19);
+                footer.AddComponentParameter(20, "IsDisabled", 
+                    !_canCancel);
+                footer.AddComponentParameter(21, "Color", 
+                    BlazorStrap.BSColor.Danger);
+                footer.AddComponentParameter(22, "onclick", 
                     Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, 
                         CancelUpload));
-                __builder2.AddAttribute(23, "ChildContent", 
-                    (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-                        __builder3.AddContent(24, Localizer.GetString("IDS_BUTTON_CANCEL"));
+                footer.AddAttribute(23, "ChildContent", 
+                    (Microsoft.AspNetCore.Components.RenderFragment)((child) => {
+                        child.AddContent(24, Localizer.GetString("IDS_BUTTON_CANCEL"));
                     }
                 ));
-                __builder2.CloseComponent();
-                __builder2.AddMarkupContent(25, "\r\n\r\n        ");
-                __builder2.OpenComponent<BlazorStrap.V5.BSButton>(26);
-                __builder2.AddComponentParameter(27, "IsDisabled", 
-                    (object)(bool)(!_canCloseModal));
-                __builder2.AddComponentParameter(28, "Color", 
-                    (object)(BlazorStrap.BSColor)(BlazorStrap.BSColor.Primary));
-                __builder2.AddComponentParameter(29, "onclick", 
+                footer.CloseComponent();
+                footer.AddMarkupContent(25, "\r\n\r\n        ");
+                footer.OpenComponent<BlazorStrap.V5.BSButton>(26);
+                footer.AddComponentParameter(27, "IsDisabled", 
+                    !_canCloseModal);
+                footer.AddComponentParameter(28, "Color", 
+                    BlazorStrap.BSColor.Primary);
+                footer.AddComponentParameter(29, "onclick", 
                     Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, 
                         CloseUploadModal));
-                __builder2.AddAttribute(30, "ChildContent", 
-                    (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-                        __builder3.AddContent(31, Localizer.GetString("IDS_BUTTON_CLOSE"));
+                footer.AddAttribute(30, "ChildContent", 
+                    (Microsoft.AspNetCore.Components.RenderFragment)((child) => {
+                        child.AddContent(31, Localizer.GetString("IDS_BUTTON_CLOSE"));
                     }
                 ));
-                __builder2.CloseComponent();
+                footer.CloseComponent();
             }
         ));
-        __builder.AddComponentReferenceCapture(32, (__value) => {
-            _modalUpload = (BlazorStrap.V5.BSModal)__value;
+        builder.AddComponentReferenceCapture(32, (value) => {
+            _modalUpload = (BlazorStrap.V5.BSModal)value;
         }
         );
-        __builder.CloseComponent();
+        builder.CloseComponent();
     }
 
     protected override void OnInitialized()
