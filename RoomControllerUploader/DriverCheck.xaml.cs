@@ -2,7 +2,6 @@ using System.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
 using TelroFen.Lib.AppGeneral;
 using TelroFen.Lib.Utils;
-using TelroFen.Resources.Languages;
 using Serilog;
 using RoomControllerUploader.WinUI;
 

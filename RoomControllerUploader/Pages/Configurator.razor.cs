@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using RoomControllerUploader.Code;
 using TelroFen.Lib.Events;
-using TelroFen.Lib.Executor;
 using TelroFen.Lib.Extensions;
 using TelroFen.Lib.Loaders.LG;
 using ILogger = Serilog.ILogger;

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using TelroFen.Lib.Localization;
 using System;
 using System.Collections.Generic;
 using System.Linq;

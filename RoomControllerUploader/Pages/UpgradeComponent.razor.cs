@@ -8,7 +8,6 @@ using Redbus;
 
 using RoomControllerUploader.Code;
 using RoomControllerUploader.Code.Constants;
-using RoomControllerUploader.Code.Storage;
 using RoomControllerUploader.Shared;
 using RoomControllerUploader.WinUI;
 

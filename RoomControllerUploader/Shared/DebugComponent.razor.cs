@@ -8,13 +8,11 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using RoomControllerUploader.Code;
-using RoomControllerUploader.Components.Modals;
 using RoomControllerUploader.WinUI;
 using TelroFen.Lib.Communication.Protocols.VLB;
 using TelroFen.Lib.Communication.Protocols.VLB.Interfaces;
 using TelroFen.Lib.Communication.SerialPort.Comm;
 using TelroFen.Lib.Communication.SerialPort.Monitor;
-using TelroFen.Lib.ControlFlows.Events;
 using TelroFen.Lib.ControlFlows.Package;
 using TelroFen.Lib.Events;
 
